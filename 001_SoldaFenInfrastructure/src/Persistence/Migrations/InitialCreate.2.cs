@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+#nullable disable
+
+namespace SoldaFen.Infrastructure.Persistence.Migrations
+{
+    /// <inheritdoc />
+    public partial class InitialCreate : Migration
+    {
+    }
+}
