@@ -38,3 +38,15 @@ public sealed record GuestSessionResponse(
 public sealed record LaunchTicketRequest(string AppId);
 
 public sealed record LaunchTicketResponse(string Ticket, DateTimeOffset ExpiresAtUtc);
+
+public enum PublicRegistrationMode
+{
+    /// <summary>
+    /// Closed comes first, so a default or unset value means closed.
+    /// </summary>
+    Closed,
+    Email,
+    Password
+}
+
+public sealed record ChangePermissionRequest(int PermissionLevel);

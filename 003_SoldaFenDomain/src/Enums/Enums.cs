@@ -17,6 +17,9 @@ public enum FeedbackStatus
     PartiallyAccepted = 4,
     Rejected = 5,
     Closed = 6,
+    ResolvedPendingReward = 7,
+    PartiallyRewarded = 8,
+    Rewarded = 9,
 }
 
 public enum LicenseMode

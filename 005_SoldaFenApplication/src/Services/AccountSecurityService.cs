@@ -15,8 +15,8 @@ public sealed partial class AccountSecurityService(ISoldaFenDataSession data, IP
     long Now => clock.UtcNow.ToUnixTimeSeconds();
     static ValidationException InvalidProof() => new("The verification code or recovery credential is invalid, expired or already used.");
     static string NormalizeName(string value) => (value ?? "").Trim().ToUpperInvariant();
-    User? FindUser(string name) => data.Users.SingleOrDefault(x => x.NormalizedUsername == NormalizeName(name) && x.PermissionLevel != PlatformRole.OwnerDeveloper && x.Status == UserStatus.Active);
-    User RequireUser(Guid id) => data.Users.SingleOrDefault(x => x.Id == id && x.Status == UserStatus.Active && x.PermissionLevel != PlatformRole.OwnerDeveloper) ?? throw new ForbiddenException("This action is not available for this account.");
+    User? FindUser(string name) => data.Users.SingleOrDefault(x => x.NormalizedUsername == NormalizeName(name) && x.PermissionLevel != PermissionLevel.SuperAdmin && x.Status == UserStatus.Active);
+    User RequireUser(Guid id) => data.Users.SingleOrDefault(x => x.Id == id && x.Status == UserStatus.Active && x.PermissionLevel != PermissionLevel.SuperAdmin) ?? throw new ForbiddenException("This action is not available for this account.");
     void Authenticate(User user, string password)
     {
         // Passwords over 1024 characters are rejected before hashing.
@@ -28,10 +28,10 @@ public sealed partial class AccountSecurityService(ISoldaFenDataSession data, IP
     {
         var settings = data.Settings.SingleOrDefault();
         if (settings?.RegistrationEnabled == false) throw new ForbiddenException("Registration is disabled.");
-        var actual = settings?.RegistrationWithoutEmail == true ? PublicRegistrationMode.PasswordOnly : PublicRegistrationMode.Account;
+        var actual = settings?.RegistrationWithoutEmail == true ? PublicRegistrationMode.Password : PublicRegistrationMode.Email;
         // Password-only sign-up also requires Free access mode. With no settings row, registration
         // stays open in Account mode with revision 0.
-        if (actual != requiredMode || (actual == PublicRegistrationMode.PasswordOnly && settings?.AccessMode != PlatformAccessMode.Free))
+        if (actual != requiredMode || (actual == PublicRegistrationMode.Password && settings?.AccessMode != PlatformAccessMode.Free))
             throw new ForbiddenException("The registration method has changed. Reopen the registration screen.");
         return settings?.RegistrationRevision ?? 0;
     }
@@ -43,7 +43,7 @@ public sealed partial class AccountSecurityService(ISoldaFenDataSession data, IP
         var username = request.Username.ToUpperInvariant();
         return await data.ExecuteInTransactionAsync(async tx =>
         {
-            RequireRegistration(PublicRegistrationMode.PasswordOnly);
+            RequireRegistration(PublicRegistrationMode.Password);
             if (data.Users.Any(user => user.NormalizedUsername == username)) throw new ConflictException("Username already exists.");
             var user = User.CreatePasswordOnly(request.Username, passwords.Hash(request.Password), clock.UtcNow);
             data.Add(user);
@@ -59,7 +59,7 @@ public sealed partial class AccountSecurityService(ISoldaFenDataSession data, IP
     static ChallengeResponse Response(AccountChallenge c) => new(c.Id, DateTimeOffset.FromUnixTimeSeconds(c.Expires), DateTimeOffset.FromUnixTimeSeconds(c.Created + 60), "If the account is eligible, a verification email will be sent. Check your inbox and spam folder.");
     public async Task<ChallengeResponse> StartRegistrationAsync(RegistrationStartRequest request, string actor, CancellationToken ct = default)
     {
-        var revision = RequireRegistration(PublicRegistrationMode.Account);
+        var revision = RequireRegistration(PublicRegistrationMode.Email);
         AccountRules.Username(request.Username); var mail = AccountRules.Email(request.Email);
         // A single & evaluates both lookups every time. The eligible flag is never returned, and
         // Response gives the same message either way.
@@ -74,7 +74,7 @@ public sealed partial class AccountSecurityService(ISoldaFenDataSession data, IP
         if (previous.Purpose is not "register" and not "reset_password") throw InvalidProof();
         // Register challenges store RegistrationRevision in UserVersion. A different revision
         // voids them here and in FinishRegistrationAsync.
-        if (previous.Purpose == "register" && RequireRegistration(PublicRegistrationMode.Account) != previous.UserVersion) throw InvalidProof();
+        if (previous.Purpose == "register" && RequireRegistration(PublicRegistrationMode.Email) != previous.UserVersion) throw InvalidProof();
         var eligible = previous.Eligible; if (previous.UserId is { } uid)
         {
             var user = data.Users.SingleOrDefault(x => x.Id == uid);
@@ -156,7 +156,7 @@ public sealed partial class AccountSecurityService(ISoldaFenDataSession data, IP
         AccountRules.Password(request.Password, request.ConfirmPassword);
         return await data.ExecuteInTransactionAsync(async tx =>
         {
-            var revision = RequireRegistration(PublicRegistrationMode.Account);
+            var revision = RequireRegistration(PublicRegistrationMode.Email);
             var challenge = data.AccountChallenges.SingleOrDefault(x => x.Id == request.ChallengeId);
             // This reads as (challenge found with a stale revision) || !ConsumeCode(...). A null
             // challenge still reaches ConsumeCode's fixed-digest path.
@@ -285,7 +285,7 @@ public sealed partial class AccountSecurityService(ISoldaFenDataSession data, IP
                 // A grant also counts attempts, with at most 5 and a 300 s life. The
                 // SecurityVersion match voids it after any later security change.
                 if (request.Token is { Length: 32 } && secrets.Matches(grant.SecretHash, "reset-grant", grant.Id + ":" + request.Token))
-                    target = data.Users.SingleOrDefault(x => x.Id == grant.UserId && x.SecurityVersion == grant.UserVersion && x.Status == UserStatus.Active && x.PermissionLevel != PlatformRole.OwnerDeveloper);
+                    target = data.Users.SingleOrDefault(x => x.Id == grant.UserId && x.SecurityVersion == grant.UserVersion && x.Status == UserStatus.Active && x.PermissionLevel != PermissionLevel.SuperAdmin);
             }
             if (target is { PasswordOnlyRegistration: true, EmailVerified: false }) target = null;
             if (target is not null)
@@ -470,7 +470,7 @@ public sealed partial class AccountSecurityService(ISoldaFenDataSession data, IP
         return new AccountSecurityStatusResponse(challenges.Count, limits.GlobalEmailsPerHour, challenges.Count(x => x.Delivery == "provider_accepted"), challenges.Count(x => x.Delivery is "failed" or "unavailable"), challenges.Count(x => x.Delivery is "pending" or "queued" or "processing"), challenges.Count >= limits.GlobalEmailsPerHour * 0.8);
     }
 
-    User RequireOwner(Guid id) => data.Users.SingleOrDefault(x => x.Id == id && x.PermissionLevel == PlatformRole.OwnerDeveloper && x.Status == UserStatus.Active) ?? throw new ForbiddenException("Only the system owner may create accounts.");
+    User RequireOwner(Guid id) => data.Users.SingleOrDefault(x => x.Id == id && x.PermissionLevel == PermissionLevel.SuperAdmin && x.Status == UserStatus.Active) ?? throw new ForbiddenException("Only the system owner may create accounts.");
     public OwnerCreatePreviewResponse PreviewUsers(Guid owner, OwnerCreateUsersRequest request)
     {
         // A batch needs 1 to 100 non-null rows and a non-empty operation ID.

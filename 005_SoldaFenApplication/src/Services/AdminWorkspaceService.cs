@@ -15,16 +15,16 @@ public sealed class AdminWorkspaceService
  }
  public Task<AdminDashboardResponse> GetDashboardAsync(Guid adminId,CancellationToken ct=default)
  { var admin = RequireAdmin(adminId);
-  var pendingOrders = data.PaymentOrders.Where(x=>x.Status==OrderStatus.WaitingConfirmation);
+  var pendingOrders = data.PaymentOrders.Where(x=>x.Status==PaymentOrderStatus.Pending);
   // Non-SuperAdmin admins count only Alipay and WeChat orders. GetPaymentsAsync applies the same
   // filter, so the count matches what they can list.
-  if(admin.PermissionLevel!=PermissionLevel.SuperAdmin) pendingOrders = pendingOrders.Where(x=>x.Provider==PaymentProvider.Alipay||x.Provider==PaymentProvider.WeChat);
+  if(admin.PermissionLevel!=PermissionLevel.SuperAdmin) pendingOrders = pendingOrders.Where(x=>x.Provider==PaymentProviderType.Alipay||x.Provider==PaymentProviderType.PayPal);
   int pending = pendingOrders.Count();
   var entitlements = new EntitlementService(data,clock);
   // Only Active users are counted as active subscribers. Balance runs once per user, so the cost
   // grows with the number of active users.
   var userIds = data.Users.Where(x=>x.Status==UserStatus.Active).Select(x=>x.Id).ToList();
-  return Task.FromResult(new AdminDashboardResponse(data.Users.Count(),userIds.Count(id=>entitlements.Balance(id).IsActive),data.Applications.Count(),data.Releases.Count(x=>x.Status==ReleaseStatus.Published),data.Feedback.Count(x=>x.Status==FeedbackStatus.Submitted||x.Status==FeedbackStatus.Reviewing),data.Reviews.Count(),pending));
+  return Task.FromResult(new AdminDashboardResponse(data.Users.Count(),userIds.Count(id=>entitlements.Balance(id).IsActive),data.Applications.Count(),data.Releases.Count(x=>x.Status==ReleaseStatus.Published),data.Feedback.Count(x=>x.Status==FeedbackStatus.Submitted||x.Status==FeedbackStatus.UnderReview),data.Reviews.Count(),pending));
  }
  /// <summary>
  /// Paging is 0-based skip with take from 1 to 100.
@@ -48,7 +48,7 @@ public sealed class AdminWorkspaceService
     return Task.FromResult<IReadOnlyList<AdminUserResponse>>(users.OrderBy(x=>x.Username).ThenBy(x=>x.Id).Skip(skip).Take(take).ToList()
         .Select(x=>new AdminUserResponse(x.PermissionLevel==PermissionLevel.SuperAdmin?null:x.Id,x.PermissionLevel==PermissionLevel.SuperAdmin?"系统主人":x.Username,(int)x.PermissionLevel,(int)x.Status,entitlements.Balance(x.Id).ProjectedExpiresAtUtc,x.CreatedAtUtc)).ToList()); }
  public Task<IReadOnlyList<AdminPaymentResponse>> GetPaymentsAsync(Guid adminId,int skip=0,int take=50,CancellationToken ct=default)
- { var admin=RequireAdmin(adminId); ValidatePage(skip,take); var query=data.PaymentOrders; if(admin.PermissionLevel!=PermissionLevel.SuperAdmin) query=query.Where(x=>x.Provider==PaymentProvider.Alipay||x.Provider==PaymentProvider.WeChat); return Task.FromResult<IReadOnlyList<AdminPaymentResponse>>(query.OrderByDescending(x=>x.CreatedAtUtc).Skip(skip).Take(take).Select(x=>new AdminPaymentResponse(x.Id,x.UserId,x.Provider.ToString(),x.Months,x.Amount,x.Currency,x.Status.ToString(),x.ProviderReference,x.CreatedAtUtc,x.BusinessType.ToString())).ToList()); }
+ { var admin=RequireAdmin(adminId); ValidatePage(skip,take); var query=data.PaymentOrders; if(admin.PermissionLevel!=PermissionLevel.SuperAdmin) query=query.Where(x=>x.Provider==PaymentProviderType.Alipay||x.Provider==PaymentProviderType.PayPal); return Task.FromResult<IReadOnlyList<AdminPaymentResponse>>(query.OrderByDescending(x=>x.CreatedAtUtc).Skip(skip).Take(take).Select(x=>new AdminPaymentResponse(x.Id,x.UserId,x.Provider.ToString(),x.Months,x.Amount,x.Currency,x.Status.ToString(),x.ProviderReference,x.CreatedAtUtc,x.BusinessType.ToString())).ToList()); }
  public Task<IReadOnlyList<AdminAuditResponse>> GetAuditAsync(Guid adminId,int skip=0,int take=50,CancellationToken ct=default)
  { var admin = RequireAdmin(adminId);
    ValidatePage(skip,take);
@@ -91,7 +91,7 @@ public sealed class AdminWorkspaceService
    if(request.RegistrationMode is not null && request.ExpectedRegistrationRevision!=settings.RegistrationRevision) throw new ConflictException("Registration settings changed. Refresh and retry.");
    // A sent mode decides both flags. Without one, RegistrationEnabled applies and the stored
    // without-email flag is kept. Password-only is refused unless the access mode is Free.
-   bool enabled=request.RegistrationMode is PublicRegistrationMode mode?mode!=PublicRegistrationMode.Disabled:request.RegistrationEnabled; bool withoutEmail=request.RegistrationMode is PublicRegistrationMode selected?selected==PublicRegistrationMode.FreePasswordOnly:settings.RegistrationWithoutEmail; if(enabled&&withoutEmail&&settings.AccessMode!=PlatformAccessMode.Free) throw new ConflictException("Password-only registration is available only in Free mode.");
+   bool enabled=request.RegistrationMode is PublicRegistrationMode mode?mode!=PublicRegistrationMode.Closed:request.RegistrationEnabled; bool withoutEmail=request.RegistrationMode is PublicRegistrationMode selected?selected==PublicRegistrationMode.Password:settings.RegistrationWithoutEmail; if(enabled&&withoutEmail&&settings.AccessMode!=PlatformAccessMode.Free) throw new ConflictException("Password-only registration is available only in Free mode.");
   // The before snapshot is taken ahead of Update so the audit shows old values. Null showcase and
   // review flags leave the stored values as they are.
   var before=JsonSerializer.Serialize(ToResponse(settings));settings.Update(request.GuestSessionMinutes,request.DefaultSubscriptionMonths,request.MinFeedbackRewardMonths,request.MaxActiveDevices,request.MinimumLauncherVersion.Trim(),enabled,request.MaintenanceMode,clock.UtcNow,withoutEmail);if(request.ShowShowcaseItems is bool show)settings.SetShowShowcaseItems(show,clock.UtcNow);if(request.ShowPublicReviews is bool showReviews)settings.SetShowPublicReviews(showReviews,clock.UtcNow); var result=ToResponse(settings);
@@ -108,5 +108,5 @@ public sealed class AdminWorkspaceService
  /// DefaultSubscription. When enabled is false the result is always Disabled, whatever the email
  /// flag says.
  /// </summary>
- internal static SystemSettingsResponse ToResponse(SystemSettings x)=>new(x.GuestSessionMinutes,x.DefaultSubscriptionMonths,x.MinFeedbackRewardMonths,x.MaxActiveDevices,x.MinimumLauncherVersion,x.RegistrationEnabled,x.MaintenanceMode){ShowShowcaseItems=x.ShowShowcaseItems,ShowPublicReviews=x.ShowPublicReviews,RegistrationMode=x.RegistrationEnabled?x.RegistrationWithoutEmail?PublicRegistrationMode.FreePasswordOnly:PublicRegistrationMode.DefaultSubscription:PublicRegistrationMode.Disabled,RegistrationRevision=x.RegistrationRevision};
+ internal static SystemSettingsResponse ToResponse(SystemSettings x)=>new(x.GuestSessionMinutes,x.DefaultSubscriptionMonths,x.MinFeedbackRewardMonths,x.MaxActiveDevices,x.MinimumLauncherVersion,x.RegistrationEnabled,x.MaintenanceMode){ShowShowcaseItems=x.ShowShowcaseItems,ShowPublicReviews=x.ShowPublicReviews,RegistrationMode=x.RegistrationEnabled?x.RegistrationWithoutEmail?PublicRegistrationMode.Password:PublicRegistrationMode.Email:PublicRegistrationMode.Closed,RegistrationRevision=x.RegistrationRevision};
  }

@@ -81,7 +81,7 @@ public sealed class AuthService(
             {
                 data.Add(configuration = new SystemSettings(now,
                     registrationEnabled: true,
-                    maintenanceEnabled: false));
+                    maintenanceMode: false));
             }
             // AddMonths clamps to the month's end, so a 31 January signup expires on 28 or 29
             // February.
@@ -95,7 +95,8 @@ public sealed class AuthService(
                 expiresAt,
                 $"registration-trial:{user.Id:N}",
                 now,
-                Note: "New account: one calendar month trial");
+                null, null, null,
+                "New account: one calendar month trial");
             initialLicense.SetSequence(configuration.NextEntitlementSequence());
             data.Add(user);
             data.Add(initialLicense);
@@ -120,7 +121,7 @@ public sealed class AuthService(
         if (request.Username is null or "")
         {
             var owner = data.Users.SingleOrDefault(x =>
-                x.PermissionLevel == PermissionLevel.SystemOwner);
+                x.PermissionLevel == PermissionLevel.SuperAdmin);
             // The credential is verified before any owner row is created, so a wrong password
             // never creates the owner account.
             if (!ownerCredential.Verify(request.Password))
@@ -131,7 +132,7 @@ public sealed class AuthService(
             {
                 owner = User.CreatePrivileged(
                     "soldafen-system-owner", passwordHasher.Hash(request.Password),
-                    PermissionLevel.SystemOwner, clock.UtcNow);
+                    PermissionLevel.SuperAdmin, clock.UtcNow);
                 data.Add(owner);
                 await data.SaveChangesAsync(cancellationToken);
             }
@@ -150,7 +151,7 @@ public sealed class AuthService(
         var user = data.Users.SingleOrDefault(x => x.NormalizedUsername == normalized);
         // The owner cannot sign in by name, and every failure reason produces the same message.
         successful = user is not null
-            && user.PermissionLevel != PermissionLevel.SystemOwner
+            && user.PermissionLevel != PermissionLevel.SuperAdmin
             && user.Status == UserStatus.Active
             && passwordHasher.Verify(request.Password, user.PasswordHash);
         if (loginGuard is not null)
@@ -171,8 +172,8 @@ public sealed class AuthService(
     /// Owner responses carry no id and a fixed display name instead of the stored username.
     /// </summary>
     private AuthResponse ToResponse(User user, AccessToken token) => new(
-        user.PermissionLevel == PermissionLevel.SystemOwner ? null : user.Id,
-        user.PermissionLevel == PermissionLevel.SystemOwner ? "系统主人" : user.Username,
+        user.PermissionLevel == PermissionLevel.SuperAdmin ? null : user.Id,
+        user.PermissionLevel == PermissionLevel.SuperAdmin ? "系统主人" : user.Username,
         (int)user.PermissionLevel,
         new EntitlementService(data, clock).Balance(user.Id).ProjectedExpiresAtUtc,
         token.Value, token.ExpiresAtUtc, user.MustChangePassword);

@@ -20,8 +20,8 @@ public sealed class AuthenticatedUserService
     {
         // A token that expires exactly now is already rejected.
         if (token.ExpiresAtUtc <= clock.UtcNow) return null;
-        // System-level tokens never resolve to a user.
-        if (token.PermissionLevel == (int)PermissionLevel.System) return null;
+        // Guest-level tokens never resolve to a user.
+        if (token.PermissionLevel == (int)PermissionLevel.Guest) return null;
         var user = data.Users.SingleOrDefault(x => x.Id == token.UserId);
         // A raised SecurityVersion invalidates every token issued before it.
         if (user is null || user.Status != UserStatus.Active || user.SecurityVersion != token.SecurityVersion) return null;

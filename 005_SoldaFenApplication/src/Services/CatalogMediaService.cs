@@ -26,7 +26,7 @@ public sealed class CatalogMediaService(ISoldaFenDataSession data,
     {
         var actor = data.Users.SingleOrDefault(x => x.Id == operatorId);
         if (actor is not { Status: UserStatus.Active } ||
-            actor.PermissionLevel is not (PermissionLevel.Admin or PermissionLevel.SystemOwner))
+            actor.PermissionLevel is not (PermissionLevel.Admin or PermissionLevel.SuperAdmin))
         {
             throw new ForbiddenException("Active Admin permission required.");
         }
@@ -96,8 +96,8 @@ public sealed class CatalogMediaService(ISoldaFenDataSession data,
         // The old object is deleted only after the commit. A failed delete leaves an orphan in
         // storage, never a dangling database reference.
         if (previous is not null) await DeleteSupersededObjectBestEffortAsync(previous);
-        return await catalog.GetApplicationAsync(applicationId, includeUnpublished: false,
-            cancellationToken: ct, includeSourceUrl: false);
+        return await catalog.GetApplicationAsync(applicationId, publicOnly: false,
+            cancellationToken: ct, client: false);
     }
 
     public async Task<ApplicationResponse> DeleteScreenshotAsync(Guid operatorId,
@@ -105,7 +105,7 @@ public sealed class CatalogMediaService(ISoldaFenDataSession data,
     {
         var actor = data.Users.SingleOrDefault(x => x.Id == operatorId);
         if (actor is not { Status: UserStatus.Active } ||
-            actor.PermissionLevel is not (PermissionLevel.Admin or PermissionLevel.SystemOwner))
+            actor.PermissionLevel is not (PermissionLevel.Admin or PermissionLevel.SuperAdmin))
             throw new ForbiddenException("Active Admin permission required.");
         var app = data.Applications.SingleOrDefault(x => x.Id == applicationId)
             ?? throw new NotFoundException("Application not found.");
@@ -118,8 +118,8 @@ public sealed class CatalogMediaService(ISoldaFenDataSession data,
             nameof(SoftwareApplication), applicationId.ToString(), old, null, null, clock.UtcNow));
         await data.SaveChangesAsync(ct);
         await DeleteSupersededObjectBestEffortAsync(old);
-        return await catalog.GetApplicationAsync(applicationId, includeUnpublished: false,
-            cancellationToken: ct, includeSourceUrl: false);
+        return await catalog.GetApplicationAsync(applicationId, publicOnly: false,
+            cancellationToken: ct, client: false);
     }
 
     private async Task DeleteSupersededObjectBestEffortAsync(string objectKey)

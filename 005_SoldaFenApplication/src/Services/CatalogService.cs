@@ -215,7 +215,7 @@ public sealed class CatalogService(ISoldaFenDataSession data, IClock clock, IRel
     /// or non-admin user throws before SaveChangesAsync, so nothing is persisted.
     /// </summary>
     private void Audit(Guid? operatorId, string action, string targetType, Guid targetId, object metadata)
-    { if (operatorId is null) return; var admin = data.Users.SingleOrDefault(x => x.Id == operatorId); if (admin is null || admin.Status != UserStatus.Active || admin.PermissionLevel is not (PermissionLevel.Administrator or PermissionLevel.Dev)) throw new ForbiddenException("Active Admin permission required."); data.Add(new AdminAuditLog(operatorId.Value, action, targetType, targetId.ToString(), null, JsonSerializer.Serialize(metadata), null, clock.UtcNow)); }
+    { if (operatorId is null) return; var admin = data.Users.SingleOrDefault(x => x.Id == operatorId); if (admin is null || admin.Status != UserStatus.Active || admin.PermissionLevel is not (PermissionLevel.Admin or PermissionLevel.SuperAdmin)) throw new ForbiddenException("Active Admin permission required."); data.Add(new AdminAuditLog(operatorId.Value, action, targetType, targetId.ToString(), null, JsonSerializer.Serialize(metadata), null, clock.UtcNow)); }
     
     private static void ValidateCategoryRequest(CategoryRequest request)
     {

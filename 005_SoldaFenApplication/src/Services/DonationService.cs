@@ -56,17 +56,17 @@ PaymentPageService page,SubscriptionService subscriptions)
    var actor=D.Users.SingleOrDefault(x=>x.Id==actorId);var order=D.PaymentOrders.SingleOrDefault(x=>x.Id==orderId);
    if(order is null)throw new NotFoundException("Order not found.");
    var superAdmin=actor is not null&&actor.Status==UserStatus.Active
-    &&actor.PermissionLevel is PermissionLevel.Administrator or PermissionLevel.SuperAdmin;
-   var officialProviderAdmin=actor?.PermissionLevel==PermissionLevel.Administrator
-    &&order.Provider is not (PaymentProviderType.BankTransfer or PaymentProviderType.Manual);
-   // An Administrator may act only on BankTransfer or Manual orders. This check runs before the
+    &&actor.PermissionLevel is PermissionLevel.Admin or PermissionLevel.SuperAdmin;
+   var officialProviderAdmin=actor?.PermissionLevel==PermissionLevel.Admin
+    &&order.Provider is not (PaymentProviderType.BankTransfer or PaymentProviderType.AdminGrant);
+   // An Administrator may act only on BankTransfer or AdminGrant orders. This check runs before the
    // own-order cancel check, so it also applies when an Administrator cancels their own order on
    // other providers.
    if(officialProviderAdmin)throw new ForbiddenException("Only SuperAdmin may verify this payment provider.");
    var cancelOwnOrder=actor is not null&&actor.Status==UserStatus.Active&&order.UserId==actorId
     &&request.Status==PaymentOrderStatus.Cancelled.ToString();
    if(!superAdmin&&!cancelOwnOrder)throw new ForbiddenException("Admin permission required for payment verification.");
-   if(!Enum.TryParse<PaymentOrderStatus>(request.Status,out var status)||!Enum.IsDefined(status)||status==PaymentOrderStatus.PendingProof
+   if(!Enum.TryParse<PaymentOrderStatus>(request.Status,out var status)||!Enum.IsDefined(status)||status==PaymentOrderStatus.Pending
     ||string.IsNullOrWhiteSpace(request.Reason)||request.Reason.Length>1000||request.Evidence?.Length>1000)
     throw new ValidationException("A valid status and reason are required.");
    // Repeating the current status changes nothing and writes no audit entry, but a repeated
@@ -80,7 +80,7 @@ PaymentPageService page,SubscriptionService subscriptions)
    if((status==PaymentOrderStatus.Confirmed||status==PaymentOrderStatus.Refunded)&&string.IsNullOrWhiteSpace(request.Evidence))
     throw new ValidationException("Verified receipt/refund evidence is required.");
    // Only moves out of PendingProof, or from Confirmed to Refunded, are allowed.
-   if(order.Status!=PaymentOrderStatus.PendingProof&&
+   if(order.Status!=PaymentOrderStatus.Pending&&
       !(order.Status==PaymentOrderStatus.Confirmed&&status==PaymentOrderStatus.Refunded))
     throw new ConflictException("Invalid payment state transition.");
    if(status==PaymentOrderStatus.Refunded&&(order.BusinessType!=PaymentBusinessType.Donation||order.Status!=PaymentOrderStatus.Confirmed))
@@ -91,9 +91,9 @@ PaymentPageService page,SubscriptionService subscriptions)
     order.Confirm(request.Evidence,now);
     if(order.BusinessType==PaymentBusinessType.Subscription)
      await Subs.ApplyExtensionAsync(actorId,order.UserId,order.Months,
-      order.Provider switch{PaymentProviderType.Cyberpay=>SubscriptionLedgerType.Cyberpay,
-       PaymentProviderType.IpayLinks=>SubscriptionLedgerType.Ipay88_2,
-       _=>SubscriptionLedgerType.Manual},$"payment:{order.Id:N}",request.Reason,order.Id,null,token);
+      order.Provider switch{PaymentProviderType.Alipay=>SubscriptionLedgerType.AlipayPayment,
+       PaymentProviderType.PayPal=>SubscriptionLedgerType.PayPalPayment,
+       _=>SubscriptionLedgerType.BankTransfer},$"payment:{order.Id:N}",request.Reason,order.Id,null,token);
    }
    else order.SetStatus(status,now);
    // Each change logs the prior status, the new status, the evidence and the reason.

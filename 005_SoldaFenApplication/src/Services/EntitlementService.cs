@@ -55,11 +55,11 @@ public sealed class EntitlementService(ISoldaFenDataSession data, IClock clock)
         // The request must match the version last shown, and the loaded row must match what
         // GetMode read; otherwise the admin must refresh and confirm again.
         var before = GetMode(); if (request.ExpectedVersion != before.Version || settings.ModeVersion != before.Version) throw new ConflictException("Platform mode changed. Refresh and confirm again.");
-        var mode = request.Free ? PlatformAccessMode.Free : PlatformAccessMode.Paid;
+        var mode = request.Free ? PlatformAccessMode.Free : PlatformAccessMode.Subscription;
         // Asking for the current mode returns it unchanged and writes no change record, sequence
         // or audit entry.
         if (mode == settings.AccessMode) return GetMode();
-        if (mode == PlatformAccessMode.Paid && settings.RegistrationEnabled && settings.RegistrationWithoutEmail) throw new ConflictException("Close password-only registration or switch to email registration before enabling subscriptions.");
+        if (mode == PlatformAccessMode.Subscription && settings.RegistrationEnabled && settings.RegistrationWithoutEmail) throw new ConflictException("Close password-only registration or switch to email registration before enabling subscriptions.");
         var changedAt = clock.UtcNow.ToUniversalTime();
         // This is built before ChangeAccessMode so that settings.AccessMode still holds the
         // previous mode for the record.

@@ -130,7 +130,7 @@ public sealed class FeedbackService(ISoldaFenDataSession data, IClock clock, Sub
                 // feedback passes the same value. The extension and MarkRewarded share this
                 // transaction.
                 await subscriptions.ApplyExtensionAsync(adminId, feedback.UserId, months,
-                    SubscriptionLedgerType.Reward, $"feedback-reward:{feedback.Id:N}", "Feedback reward", null,
+                    SubscriptionLedgerType.FeedbackReward, $"feedback-reward:{feedback.Id:N}", "Feedback reward", null,
                     feedback.Id, token);
                 feedback.MarkRewarded(months, adminId, clock.UtcNow);
             }

@@ -43,7 +43,7 @@ public sealed class GuestAccessService(ISoldaFenDataSession data, IClock clock, 
         // Changing the policy needs Owner; Admin is not enough here, unlike reading it through
         // RequireAdmin.
         var owner = _data.Users.SingleOrDefault(x => x.Id == operatorId);
-        if (owner is null || owner.Status != UserStatus.Active || owner.PermissionLevel != PermissionLevel.Owner)
+        if (owner is null || owner.Status != UserStatus.Active || owner.PermissionLevel != PermissionLevel.SuperAdmin)
         {
             throw new ForbiddenException("System owner permission required.");
         }
@@ -94,7 +94,7 @@ public sealed class GuestAccessService(ISoldaFenDataSession data, IClock clock, 
     private void RequireAdmin(Guid operatorId)
     {
         var uploader = _data.Users.SingleOrDefault(x => x.Id == operatorId);
-        if (uploader is null || uploader.Status != UserStatus.Active || uploader.PermissionLevel is not PermissionLevel.Admin and not PermissionLevel.Owner)
+        if (uploader is null || uploader.Status != UserStatus.Active || uploader.PermissionLevel is not PermissionLevel.Admin and not PermissionLevel.SuperAdmin)
         {
             throw new ForbiddenException("Admin permission required.");
         }

@@ -25,7 +25,7 @@ public sealed class ManualPaymentService(ISoldaFenDataSession data, IClock clock
         {
             var admin = _data.Users.SingleOrDefault(x => x.Id == operatorId)
                 ?? throw new ForbiddenException("Operator not found.");
-            if (admin.Status != UserStatus.Active || admin.PermissionLevel is not PermissionLevel.Admin and not PermissionLevel.Owner)
+            if (admin.Status != UserStatus.Active || admin.PermissionLevel is not PermissionLevel.Admin and not PermissionLevel.SuperAdmin)
             {
                 throw new ForbiddenException("Active Admin permission required.");
             }
@@ -70,7 +70,7 @@ public sealed class ManualPaymentService(ISoldaFenDataSession data, IClock clock
             // order.Id becomes the ledger entry's related order, which is what a later replay
             // looks up.
             var subscription = await _subscriptions.ApplyExtensionAsync(
-                operatorId, user.Id, request.Months, SubscriptionLedgerType.Manual,
+                operatorId, user.Id, request.Months, SubscriptionLedgerType.BankTransfer,
                 request.IdempotencyKey, request.Reason, order.Id, null, ct);
             _data.Add(new AdminAuditLog(
                 operatorId,

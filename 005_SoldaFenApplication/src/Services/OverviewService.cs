@@ -116,7 +116,7 @@ public sealed class OverviewService(ISoldaFenDataSession data, IClock clock)
     private void RequireAdmin(Guid operatorId)
     {
         var admin = _data.Users.SingleOrDefault(x => x.Id == operatorId);
-        if (admin is null || admin.Status != UserStatus.Active || admin.PermissionLevel is not PermissionLevel.Admin and not PermissionLevel.Owner)
+        if (admin is null || admin.Status != UserStatus.Active || admin.PermissionLevel is not PermissionLevel.Admin and not PermissionLevel.SuperAdmin)
         {
             throw new ForbiddenException("Active Admin permission required.");
         }

@@ -15,7 +15,7 @@ public sealed class ReleasePublishingService(ISoldaFenDataSession data, IRelease
     public async Task<ReleaseResponse> PublishAsync(Guid operatorId, Guid releaseId, CancellationToken ct = default)
     {
         var user = data.Users.SingleOrDefault(x => x.Id == operatorId) ?? throw new ForbiddenException("Operator not found.");
-        if (user.Status != Domain.Enums.UserStatus.Active || user.PermissionLevel is not (PermissionLevel.Admin or PermissionLevel.Superuser)) throw new ForbiddenException("Active Admin permission required.");
+        if (user.Status != Domain.Enums.UserStatus.Active || user.PermissionLevel is not (PermissionLevel.Admin or PermissionLevel.SuperAdmin)) throw new ForbiddenException("Active Admin permission required.");
         var release = data.Releases.SingleOrDefault(x => x.Id == releaseId) ?? throw new NotFoundException("Release not found.");
         catalog.EnsureSoftware(release.ApplicationId);
         if (!await storage.ExistsAsync(release.PackageObjectKey, ct)) throw new ConflictException("Release package is missing.");

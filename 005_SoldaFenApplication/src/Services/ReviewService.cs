@@ -39,7 +39,7 @@ public sealed class ReviewService(ISoldaFenDataSession data, IClock clock, Catal
         if (data.Settings.SingleOrDefault()?.ShowPublicReviews == false) return new(false, Array.Empty<ReviewResponse>());
         // SingleOrDefault throws if more than one Superuser exists. That user's reviews are
         // returned with an empty UserId.
-        var ownerId = data.Users.Where(x => x.PermissionLevel == PermissionLevel.Superuser).Select(x => (Guid?)x.Id).SingleOrDefault();
+        var ownerId = data.Users.Where(x => x.PermissionLevel == PermissionLevel.SuperAdmin).Select(x => (Guid?)x.Id).SingleOrDefault();
         // Hidden reviews are excluded. Newest updates come first, and Id breaks ties so the order
         // stays stable.
         var reviews = data.Reviews.Where(x => x.ApplicationId == applicationId && !x.IsHidden).ToList().OrderByDescending(x => x.UpdatedAtUtc).ThenBy(x => x.Id)
@@ -81,7 +81,7 @@ public sealed class ReviewService(ISoldaFenDataSession data, IClock clock, Catal
     private void RequireAdmin(Guid userId)
     {
         var user = RequireActiveUser(userId);
-        if (user.PermissionLevel is not (PermissionLevel.Admin or PermissionLevel.Superuser)) throw new ForbiddenException("Admin permission required.");
+        if (user.PermissionLevel is not (PermissionLevel.Admin or PermissionLevel.SuperAdmin)) throw new ForbiddenException("Admin permission required.");
     }
     private static ReviewResponse ToResponse(Review review) => new(review.Id, review.UserId, review.ApplicationId, review.Rating, review.Content, review.IsHidden, review.CreatedAtUtc, review.UpdatedAtUtc) { RatingOutOfTen = review.RatingOutOfTen };
 }

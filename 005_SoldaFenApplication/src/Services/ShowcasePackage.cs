@@ -42,6 +42,50 @@ public static class ShowcasePackage
         var index = (target.Length == 0 ? "" : target.TrimEnd('/') + "/") + "index.html";
         if (!files.ContainsKey(target) && !files.ContainsKey(index)) throw new ValidationException("Missing local resource in " + file + ": " + reference);
     }
+    /// <summary>
+    /// A single HTML upload becomes index.html. A ZIP is read within the size and file limits, with
+    /// safe paths and known extensions only; it must hold index.html at its root, and every local
+    /// reference in its HTML and CSS files must point at a file in the package.
+    /// </summary>
+    public static IReadOnlyDictionary<string, byte[]> Read(byte[] package, bool singleHtml = false)
+    {
+        if (package.Length > MaxUploadBytes) throw new ValidationException("Web page upload exceeds 20 MB.");
+        var files = new Dictionary<string, byte[]>(StringComparer.Ordinal);
+        if (singleHtml) files.Add("index.html", package);
+        else
+        {
+            try
+            {
+                using var zip = new ZipArchive(new MemoryStream(package, false), ZipArchiveMode.Read);
+                if (zip.Entries.Count > MaxFiles) throw new ValidationException("Web page package contains too many files.");
+                var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase); long total = 0;
+                foreach (var entry in zip.Entries.Where(x => !x.FullName.EndsWith('/')))
+                {
+                    ValidatePath(entry.FullName);
+                    if (!Extensions.Contains(Path.GetExtension(entry.FullName))) throw new ValidationException("Unsupported web page file type: " + entry.FullName);
+                    if (!names.Add(entry.FullName)) throw new ValidationException("Duplicate web page path: " + entry.FullName);
+                    using var source = entry.Open(); using var buffer = new MemoryStream(); var chunk = new byte[81920]; int read;
+                    // The limits count the bytes actually expanded, not the sizes the entry declares.
+                    while ((read = source.Read(chunk)) > 0)
+                    {
+                        total += read;
+                        if (buffer.Length + read > MaxFileBytes || total > MaxExpandedBytes) throw new ValidationException("Web page package exceeds its size limits.");
+                        buffer.Write(chunk, 0, read);
+                    }
+                    files.Add(entry.FullName, buffer.ToArray());
+                }
+            }
+            catch (InvalidDataException) { throw new ValidationException("Web page package is not a valid ZIP archive."); }
+        }
+        if (!files.ContainsKey("index.html")) throw new ValidationException("The web page package needs index.html at its root.");
+        foreach (var (name, content) in files.Where(x => Path.GetExtension(x.Key).ToLowerInvariant() is ".html" or ".htm" or ".css"))
+        {
+            var text = System.Text.Encoding.UTF8.GetString(content);
+            foreach (Match match in Regex.Matches(text, "(?:\\b(?:src|href)\\s*=\\s*[\"']([^\"']*)[\"']|url\\(\\s*[\"']?([^\"')]*)[\"']?\\s*\\))", RegexOptions.IgnoreCase, RegexTimeout))
+                CheckReference(name, match.Groups[1].Success ? match.Groups[1].Value : match.Groups[2].Value, files);
+        }
+        return files;
+    }
     public static byte[] CreateArchive(IReadOnlyDictionary<string, byte[]> files)
     {
         using var archive = new MemoryStream();

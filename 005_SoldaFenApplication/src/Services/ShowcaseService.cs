@@ -11,14 +11,14 @@ public sealed class ShowcaseService(ISoldaFenDataSession data, IStorageProvider 
     /// <summary>
     /// A missing, inactive or non-admin user gets the same error.
     /// </summary>
-    private void RequireAdmin(Guid id) { var user=data.Users.SingleOrDefault(x=>x.Id==id); if(user is null or { Status:not UserStatus.Active }||user.PermissionLevel is not (PermissionLevel.Admin or PermissionLevel.Superuser)) throw new ForbiddenException("Active Admin permission required."); }
+    private void RequireAdmin(Guid id) { var user=data.Users.SingleOrDefault(x=>x.Id==id); if(user is null or { Status:not UserStatus.Active }||user.PermissionLevel is not (PermissionLevel.Admin or PermissionLevel.SuperAdmin)) throw new ForbiddenException("Active Admin permission required."); }
     public async Task<SystemSettingsResponse> SetVisibilityAsync(Guid operatorId,bool show,CancellationToken ct=default)
     { RequireAdmin(operatorId); var s=data.Settings.SingleOrDefault() ?? throw new NotFoundException("System settings are not initialized."); var previous=s.ShowShowcaseItems; s.SetShowShowcaseItems(show,clock.UtcNow); data.Add(new AdminAuditLog(operatorId,"ShowcaseVisibilityChanged","SystemSettings",s.Id.ToString(),previous.ToString(),show.ToString(),null,clock.UtcNow)); await data.SaveChangesAsync(ct); return await catalog.GetSettingsAsync(ct); }
     public async Task<ApplicationResponse> UploadAsync(Guid operatorId, Guid applicationId, Stream source, string fileName, CancellationToken ct = default)
     {
         RequireAdmin(operatorId);
         var app = data.Applications.SingleOrDefault(x => x.Id == applicationId) ?? throw new NotFoundException("Application not found.");
-        if (app.ContentType != ContentType.ShowcaseProject) throw new ConflictException("Only showcase projects accept web page uploads.");
+        if (app.ContentType != ContentType.Showcase) throw new ConflictException("Only showcase projects accept web page uploads.");
         var extension = Path.GetExtension(fileName).ToLowerInvariant();
         if (extension is not (".html" or ".htm" or ".zip")) throw new ValidationException("Upload an HTML file or a ZIP containing index.html.");
         // Fails once the running total would pass 20 MiB, before the excess chunk is buffered.
@@ -41,7 +41,7 @@ public sealed class ShowcaseService(ISoldaFenDataSession data, IStorageProvider 
         if (operatorId is { } id) RequireAdmin(id); await catalog.GetApplicationAsync(applicationId, operatorId is null, ct, true);
         // A non-showcase application, no package key and a missing object all give the same
         // not-found error.
-        var app = data.Applications.Single(x => x.Id == applicationId); if (app.ContentType != ContentType.ShowcaseProject || app.ShowcasePackageObjectKey is null || !await storage.ExistsAsync(app.ShowcasePackageObjectKey, ct)) throw new NotFoundException("Showcase web page not found.");
+        var app = data.Applications.Single(x => x.Id == applicationId); if (app.ContentType != ContentType.Showcase || app.ShowcasePackageObjectKey is null || !await storage.ExistsAsync(app.ShowcasePackageObjectKey, ct)) throw new NotFoundException("Showcase web page not found.");
         // The caller owns the returned stream and must dispose it.
         return await storage.OpenReadAsync(app.ShowcasePackageObjectKey, ct);
     }

@@ -4,6 +4,7 @@ using SoldaFen.Application.Abstractions;
 using SoldaFen.Application.Common;
 using SoldaFen.Contracts;
 using SoldaFen.Domain.Entities;
+using SoldaFen.Domain.Enums;
 using System.IO;
 
 namespace SoldaFen.Application.Services;
@@ -26,7 +27,7 @@ public sealed class StarlightService(
     public DonationHistorySettings GetDonationHistorySettings(Guid actor)
     {
         if (!data.Users.Any(x => x.Id == actor && x.Status == UserStatus.Active
-            && (x.PermissionLevel == PermissionLevel.Admin || x.PermissionLevel == PermissionLevel.Owner)))
+            && (x.PermissionLevel == PermissionLevel.Admin || x.PermissionLevel == PermissionLevel.SuperAdmin)))
             throw new ForbiddenException("Active Admin permission required.");
         var settings = Settings();
         return new(settings.StarlightRevision, Read(settings).ShowDonationHistory ?? true);
@@ -199,7 +200,7 @@ public sealed class StarlightService(
     private void RequireOwner(Guid actor)
     {
         if (!data.Users.Any(x => x.Id == actor && x.Status == UserStatus.Active
-            && x.PermissionLevel == PermissionLevel.Owner))
+            && x.PermissionLevel == PermissionLevel.SuperAdmin))
             throw new ForbiddenException("System owner required.");
     }
     private static Qr Channel(Configuration settings, string channel) => channel == "alipay" ? settings.Alipay : settings.Wechat;
