@@ -57,6 +57,19 @@ public sealed class AdminWorkspaceService
    if(admin.PermissionLevel!=PermissionLevel.SuperAdmin)query=query.Where(x=>x.OperatorUserId==adminId);
     return Task.FromResult<IReadOnlyList<AdminAuditResponse>>(query.OrderByDescending(x=>x.CreatedAtUtc).Skip(skip).Take(take)
         .Select(x=>new AdminAuditResponse(x.Id,x.OperatorUserId,x.Action,x.TargetType,x.TargetId,x.BeforeJson,x.AfterJson,x.Reason,x.CreatedAtUtc)).ToList()); }
+ /// <summary>
+ /// The owner appoints or revokes admins: the target becomes User or Admin. The owner and the
+ /// operator themselves cannot be changed here.
+ /// </summary>
+ public async Task ChangePermissionAsync(Guid ownerId,Guid userId,ChangePermissionRequest request,CancellationToken ct=default)
+ { var owner=RequireAdmin(ownerId); if(owner.PermissionLevel!=PermissionLevel.SuperAdmin) throw new ForbiddenException("System owner permission required.");
+  if(request.PermissionLevel is not ((int)PermissionLevel.User or (int)PermissionLevel.Admin)) throw new ValidationException("Choose User or Admin permission.");
+  var target=data.Users.SingleOrDefault(x=>x.Id==userId) ?? throw new NotFoundException("User not found.");
+  if(target.PermissionLevel==PermissionLevel.SuperAdmin || target.Id==ownerId) throw new ForbiddenException("SuperAdmin and current operator cannot be changed here.");
+  var before=target.PermissionLevel; if(before==(PermissionLevel)request.PermissionLevel) return;
+  target.ChangePermission((PermissionLevel)request.PermissionLevel,clock.UtcNow); target.InvalidateSessions(clock.UtcNow);
+  data.Add(new AdminAuditLog(ownerId,"UserPermissionChanged","User",userId.ToString(),JsonSerializer.Serialize(before),JsonSerializer.Serialize(target.PermissionLevel),null,clock.UtcNow));
+  await data.SaveChangesAsync(ct); }
  public async Task<AdminUserResponse> SetUserStatusAsync(Guid adminId,Guid userId,SetUserStatusRequest request,CancellationToken ct=default)
  { var admin = RequireAdmin(adminId);
   var target = data.Users.SingleOrDefault(x=>x.Id==userId) ?? throw new NotFoundException("User not found.");

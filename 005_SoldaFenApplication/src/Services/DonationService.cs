@@ -48,6 +48,37 @@ PaymentPageService page,SubscriptionService subscriptions)
    await D.SaveChangesAsync(token);
    return ToResponse(order);
   },ct);
+ /// <summary>
+ /// A pending subscription order for the months asked, only in Subscription mode. The same key
+ /// returns the first order; an admin's verification then extends the subscription in ActAsync.
+ /// </summary>
+ public Task<PaymentOrderResponse> CreateSubscriptionOrderAsync(Guid userId,SubscriptionOrderRequest request,CancellationToken ct=default)
+  =>D.ExecuteInTransactionAsync(async token=>
+  {
+   var user=D.Users.SingleOrDefault(x=>x.Id==userId);
+   if(user is null||user.Status!=UserStatus.Active)throw new ForbiddenException("Active account required.");
+   var mode=new EntitlementService(D,T).GetMode();
+   if(mode.Mode!="Subscription"||mode.Version!=request.ModeVersion)
+    throw new ConflictException("Subscription purchases are unavailable in Free mode.");
+   var page=Page.Get();
+   if(request.Months is<1 or>120||page.MonthlyPrice is not>0||string.IsNullOrWhiteSpace(request.IdempotencyKey)
+    ||request.IdempotencyKey.Length>128||request.Provider is<1 or>3)
+    throw new ValidationException("Valid months, provider and idempotency key are required.");
+   Page.RequireChannel(request.Provider,page.SubscriptionCurrency);
+   var amount=page.MonthlyPrice.Value*request.Months;
+   var existing=D.PaymentOrders.SingleOrDefault(x=>x.IdempotencyKey==request.IdempotencyKey);
+   if(existing is not null)
+   {
+    if(existing.UserId!=userId||existing.BusinessType!=PaymentBusinessType.Subscription||existing.Months!=request.Months
+      ||(int)existing.Provider!=request.Provider)throw new ConflictException("Idempotency key was used for a different order.");
+    return Result(existing);
+   }
+   var order=new PaymentOrder(userId,(PaymentProviderType)request.Provider,request.Months,amount,page.SubscriptionCurrency,
+    request.IdempotencyKey,T.UtcNow.ToUniversalTime());
+   D.Add(order);
+   await D.SaveChangesAsync(token);
+   return Result(order);
+  },ct);
  public IReadOnlyList<DonationResponse> GetMine(Guid userId)=>D.PaymentOrders
   .Where(x=>x.UserId==userId&&x.BusinessType==PaymentBusinessType.Donation).OrderByDescending(x=>x.CreatedAtUtc)
   .AsEnumerable().Select(ToResponse).ToList();

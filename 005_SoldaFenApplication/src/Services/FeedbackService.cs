@@ -63,6 +63,19 @@ public sealed class FeedbackService(ISoldaFenDataSession data, IClock clock, Sub
             }).ToList());
     }
 
+    /// <summary>
+    /// Every user's feedback, newest first, for an active admin. skip must be 0 or more and take
+    /// 1-100.
+    /// </summary>
+    public Task<IReadOnlyList<FeedbackResponse>> GetAdminListAsync(Guid adminId, int skip = 0, int take = 50, CancellationToken ct = default)
+    {
+        var admin = RequireActiveUser(adminId);
+        if (admin.PermissionLevel is not (PermissionLevel.Admin or PermissionLevel.SuperAdmin)) throw new ForbiddenException("Active Admin permission required.");
+        if (skip < 0 || take is < 1 or > 100) throw new ValidationException("Page must contain 1-100 records.");
+        return Task.FromResult<IReadOnlyList<FeedbackResponse>>(data.Feedback.OrderByDescending(x => x.CreatedAtUtc).Skip(skip).Take(take)
+            .ToList().Select(x => ToResponse(x)).ToList());
+    }
+
     public Task<FeedbackResponse> GetAsync(Guid actorId, Guid feedbackId, CancellationToken ct = default)
     {
         var actor = RequireActiveUser(actorId);

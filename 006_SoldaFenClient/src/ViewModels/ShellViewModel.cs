@@ -637,7 +637,7 @@ public sealed class ShellViewModel : ObservableObject
         var applicationId = SelectedApplication.Id;
         try
         {
-            await _api.UpsertReviewAsync(applicationId, new UpsertReviewRequest(ReviewRating, ReviewContent));
+            await _api.UpsertReviewAsync(applicationId, new UpsertReviewRequest(ReviewRating, ReviewContent) { RatingScale = 10 });
             if (selectionVersion != _selectionVersion) return;
             Status = ClientLanguage.Text("Review saved");
             // A failed reload only hides the public reviews. The save itself has already succeeded
