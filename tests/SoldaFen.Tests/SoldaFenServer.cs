@@ -22,7 +22,7 @@ public sealed class TestClock : IClock
 /// The server as Program builds it, on a fresh PostgreSQL database, with mail written to a folder
 /// and a clock the tests can move.
 /// </summary>
-public sealed class SoldaFenServer : WebApplicationFactory<Program>
+public class SoldaFenServer : WebApplicationFactory<Program>
 {
     public const string OwnerSecret = "owner-secret-for-tests";
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
