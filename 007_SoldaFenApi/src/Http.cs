@@ -47,11 +47,13 @@ public sealed class ErrorMiddleware(RequestDelegate next, ILogger<ErrorMiddlewar
 
 /// <summary>
 /// Reads the bearer token: a guest token is checked for its expiry, a user token is resolved
-/// against the stored account. api/admin/ needs Admin or the owner, api/superadmin/ the owner.
+/// against the stored account. api/admin/ needs Admin or the owner, api/superadmin/ the owner;
+/// while console verification is on, their writes also need a confirmed device's code.
 /// </summary>
 public sealed class CallerMiddleware(RequestDelegate next)
 {
-    public async Task InvokeAsync(HttpContext context, IAccessTokenService tokens, AuthenticatedUserService users, IClock clock)
+    public async Task InvokeAsync(HttpContext context, IAccessTokenService tokens, AuthenticatedUserService users, IClock clock,
+        ConsoleVerification verification, AuthenticatorService authenticator)
     {
         var header = context.Request.Headers.Authorization.ToString();
         if (header.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
@@ -71,6 +73,13 @@ public sealed class CallerMiddleware(RequestDelegate next)
             var level = context.Caller()?.PermissionLevel ?? throw new UnauthorizedAccessException("Sign in to continue.");
             if (owner ? level != (int)PermissionLevel.SuperAdmin : level is not ((int)PermissionLevel.Admin or (int)PermissionLevel.SuperAdmin))
                 throw new ForbiddenException(owner ? "System owner permission required." : "Active Admin permission required.");
+            if (verification.Enabled && !HttpMethods.IsGet(context.Request.Method))
+            {
+                var headers = context.Request.Headers;
+                if (!Guid.TryParse(headers["X-SoldaFen-Device-Id"], out var device) || !Guid.TryParse(headers["X-SoldaFen-Operation-Id"], out _))
+                    throw new ForbiddenException("A valid authenticator code is required for this change.");
+                await authenticator.VerifyConsoleAsync(context.Session().UserId, device, headers["X-SoldaFen-Code"].ToString(), context.RequestAborted);
+            }
         }
         await next(context);
     }

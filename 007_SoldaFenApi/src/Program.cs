@@ -35,7 +35,8 @@ foreach (var type in new[]
     typeof(AccountLoginGuard), typeof(AuthService), typeof(AuthenticatedUserService), typeof(AccountSecurityService), typeof(GuestAccessService),
     typeof(EntitlementService), typeof(CatalogService), typeof(CatalogMediaService), typeof(ShowcaseService), typeof(ReleasePublishingService),
     typeof(ReleaseDistributionService), typeof(ReviewService), typeof(FeedbackService), typeof(OverviewService), typeof(AdminWorkspaceService),
-    typeof(SubscriptionService), typeof(ManualPaymentService), typeof(PaymentPageService), typeof(DonationService), typeof(StarlightService)
+    typeof(SubscriptionService), typeof(ManualPaymentService), typeof(PaymentPageService), typeof(DonationService), typeof(StarlightService),
+    typeof(AuthenticatorService)
 })
     services.AddScoped(type);
 

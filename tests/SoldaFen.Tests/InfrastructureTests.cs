@@ -32,8 +32,8 @@ public class InfrastructureTests
     {
         using var context = TestDatabase.Context(TestDatabase.Create());
         SoldaFenDatabase.Initialize(context, Clock);
-        Assert.Equal(19, TableCount(context));
-        Assert.Equal(["20260901000000_InitialCreate", "20260925090000_AddCatalogScreenshots", "20261001000000_AddAccountSecurityAndHub"], context.Database.GetAppliedMigrations());
+        Assert.Equal(20, TableCount(context));
+        Assert.Equal(["20260901000000_InitialCreate", "20260925090000_AddCatalogScreenshots", "20261001000000_AddAccountSecurityAndHub", "20261101000000_AddAuthenticatorDevices"], context.Database.GetAppliedMigrations());
         Assert.Single(((ISoldaFenDataSession)context).Settings);
         context.GetService<IMigrator>().Migrate("0");
         Assert.Equal(0, TableCount(context));

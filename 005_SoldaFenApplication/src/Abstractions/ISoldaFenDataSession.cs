@@ -26,6 +26,7 @@ public interface ISoldaFenDataSession
     IQueryable<HubOverviewContent> HubOverview { get; }
     IQueryable<HubNewsItem> HubNews { get; }
     IQueryable<GuestAccessPolicy> GuestAccessPolicies { get; }
+    IQueryable<AuthenticatorDevice> AuthenticatorDevices { get; }
     void Add<T>(T entity) where T : EntityBase;
     Task<int> SaveChangesAsync(CancellationToken cancellationToken = default);
     /// <summary>

@@ -43,6 +43,22 @@ public static class AuthRoutes
         app.MapPost("api/account/email/finish", (EmailChangeFinishRequest request, HttpContext context, AccountSecurityService accounts, CancellationToken ct) => accounts.FinishEmailChangeAsync(context.UserId(), request, ct));
         app.MapPost("api/account/recovery-codes", (RecoveryCodesRequest request, HttpContext context, AccountSecurityService accounts, CancellationToken ct) => accounts.RecoveryCodesAsync(context.UserId(), request, ct));
 
+        app.MapGet("api/authenticator/devices", (HttpContext context, AuthenticatorService devices) => devices.GetDevices(context.UserId()));
+        app.MapPost("api/authenticator/devices/begin", (BeginAuthenticatorDeviceRequest request, HttpContext context, AuthenticatorService devices, CancellationToken ct) =>
+            devices.BeginAsync(context.UserId(), request, ct));
+        app.MapPost("api/authenticator/devices/{id:guid}/confirm", async (Guid id, ConfirmAuthenticatorDeviceRequest request, HttpContext context, AuthenticatorService devices, CancellationToken ct) =>
+        {
+            await devices.ConfirmAsync(context.UserId(), id, request.Code, ct);
+            return Results.NoContent();
+        });
+        app.MapPost("api/authenticator/devices/{id:guid}/revoke", async (Guid id, RevokeAuthenticatorDeviceRequest request, HttpContext context, AuthenticatorService devices, CancellationToken ct) =>
+        {
+            await devices.RevokeAsync(context.UserId(), id, request, ct);
+            return Results.NoContent();
+        });
+        app.MapPost("api/authenticator/invite-admin", (InviteAdminRequest request, HttpContext context, AuthenticatorService devices, CancellationToken ct) =>
+            devices.InviteAdminAsync(context.UserId(), request, ct));
+
         app.MapGet("api/superadmin/accounts/security-status", (HttpContext context, AccountSecurityService accounts) => accounts.SecurityStatus(context.UserId()));
         app.MapPost("api/superadmin/accounts/preview", (OwnerCreateUsersRequest request, HttpContext context, AccountSecurityService accounts) => accounts.PreviewUsers(context.UserId(), request));
         app.MapPost("api/superadmin/accounts/create", (OwnerCreateUsersRequest request, HttpContext context, AccountSecurityService accounts, CancellationToken ct) => accounts.CreateUsersAsync(context.UserId(), request, ct));
