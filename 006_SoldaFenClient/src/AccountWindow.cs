@@ -44,7 +44,7 @@ public sealed class AccountWindow:Window{
         Closed+=(_,_)=>{_timer.Stop();_tick=null;_panel.Children.Clear();};
         // The profile waits for Loaded because Run's error dialog sets Owner to this window, and
         // WPF rejects an owner window that has not been shown yet.
-        if(mode=="register"&&registration==PublicRegistrationMode.PasswordOnly)PasswordRegistration();
+        if(mode=="register"&&registration==PublicRegistrationMode.Password)PasswordRegistration();
         else if(mode=="register")RegistrationStart();else if(mode=="reset")ResetStart();
         else Loaded+=async(_,_)=>await Run(Profile);
     }

@@ -63,7 +63,7 @@ public partial class AdminWorkspaceWindow : Window
         var app = _viewModel.SelectedApplication;
         // Preview needs a Web application that already has a showcase page. Anything else gets the
         // error message instead.
-        if (app is { ContentType: ApplicationContentType.Web, HasShowcasePage: true })
+        if (app is { ContentType: (int)SoldaFen.Domain.Enums.ContentType.Showcase, HasShowcasePage: true })
         {
             var v = new ShowcaseView();
             v.SetPreview(_api, app);

@@ -96,6 +96,10 @@ public partial class App : System.Windows.Application
         // client instead of being told the first one is open.
         _runningMutex = new(false, @"Local\SoldaFen.Client.Running");
 
+        // The palette follows the Windows app theme, also when it changes while the client runs.
+        ThemeSelection.Apply();
+        Microsoft.Win32.SystemEvents.UserPreferenceChanged += (_, _) => Dispatcher.Invoke(ThemeSelection.Apply);
+
         // Ensure system dialogs (OpenFileDialog, MessageBox, ...) are localized
         WpfUiText.Apply(ClientLanguage.Current);
 

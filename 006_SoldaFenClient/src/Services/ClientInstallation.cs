@@ -17,7 +17,7 @@ using SoldaFen.Infrastructure.Distribution;
 
 namespace SoldaFen.Client.Services;
 
-internal static class ClientInstallation
+internal static partial class ClientInstallation
 {
     /// <summary>
     /// The Local\ prefix puts the mutex in the current session's namespace, so only a client in
@@ -449,9 +449,6 @@ try {
     }
 
     private static void CreateUninstallShortcut() => CreateShortcut(FolderShortcut, ProfileExecutable, "--uninstall", UninstallIconPath);
-
-    /// <summary>Prevents file paths from escaping their one quoted PowerShell character.</summary>
-    private static string Quote(string value) => "'" + value.Replace("'", "''") + "'";
 
     /// <summary>
     /// Copies in 1 MiB chunks and reports progress as a fraction from 0 to 1. A 30 MiB file gives

@@ -14,7 +14,7 @@ public sealed class DialogService : IDialogService
             Message = message,
             AcceptLabel = ClientLanguage.Text("Confirm"),
             CancelLabel = ClientLanguage.Text("Cancel"),
-            Owner = Application.Current.MainWindow
+            Owner = System.Windows.Application.Current.MainWindow
         };
         // ShowDialog returns null when closed without a choice, which counts as not confirmed.
         return dialog.ShowDialog() == true;
@@ -29,7 +29,7 @@ public sealed class DialogService : IDialogService
                 message
             ),
             AcceptLabel = ClientLanguage.Text("OK"),
-            Owner = Application.Current.MainWindow
+            Owner = System.Windows.Application.Current.MainWindow
         };
         dialog.ShowDialog();
     }

@@ -288,6 +288,7 @@ internal static class WpfUiText
         ["UiText.fae75018276a"] = "Refresh catalog",
         ["UiText.fb60c94b4ff4"] = "Load releases for selected application",
         ["UiText.fcc809e06a2d"] = "SoldaFen Admin Workspace",
+        ["UiText.Starlight.DonationNotice"] = "Donations are entirely voluntary. Due to technical limitations, completed donations cannot be refunded through SoldaFen. Please confirm the recipient and amount before paying.",
     };
 
     /// <summary>
@@ -300,7 +301,7 @@ internal static class WpfUiText
     {
         // The null-conditional operator gives null when there is no current Application, rather
         // than throwing.
-        ResourceDictionary? resources = Application.Current?.Resources;
+        ResourceDictionary? resources = System.Windows.Application.Current?.Resources;
         if (resources is null)
             return;
         // Indexer assignment adds a missing key or replaces an existing one, so repeated calls

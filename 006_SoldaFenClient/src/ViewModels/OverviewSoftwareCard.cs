@@ -7,7 +7,7 @@ public sealed record OverviewSoftwareCard(SoldaFen.Contracts.ApplicationResponse
     /// <summary>
     /// Display name; a Showcase entry carries a localized "· Showcase" suffix (C-SM-41).
     /// </summary>
-    public string Name => Application.ContentType == SoldaFen.Contracts.Applications.ApplicationContentType.Showcase
+    public string Name => Application.ContentType == (int)SoldaFen.Domain.Enums.ContentType.Showcase
         ? $"{Application.Name} · {Services.ClientLanguage.Text("Showcase")}"
         : Application.Name;
 

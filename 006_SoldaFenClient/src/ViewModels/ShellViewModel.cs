@@ -234,8 +234,8 @@ public sealed class ShellViewModel : ObservableObject
     /// Only downloadable-release applications count as selected for the install, launch, review and
     /// feedback commands.
     /// </summary>
-    public bool HasSelectedApplication => SelectedApplication?.ContentType == ApplicationContentType.DownloadableReleases;
-    public bool IsShowcaseSelected => SelectedApplication?.ContentType == ApplicationContentType.PictureShowcase;
+    public bool HasSelectedApplication => SelectedApplication?.ContentType == (int)SoldaFen.Domain.Enums.ContentType.Software;
+    public bool IsShowcaseSelected => SelectedApplication?.ContentType == (int)SoldaFen.Domain.Enums.ContentType.Showcase;
     public SoldaFenApiClient Api => _api;
     public ReleaseManifestResponse? SelectedManifest
     {
@@ -359,7 +359,7 @@ public sealed class ShellViewModel : ObservableObject
         Raise(nameof(InstallButtonText));
         // Showcase entries stop here, with no installed state or manifest, so install and launch
         // remain unavailable.
-        if (node.Application.ContentType != ApplicationContentType.DownloadableReleases) { Status = ClientLanguage.Text("Showcase only - no download or launch"); return; }
+        if (node.Application.ContentType != (int)SoldaFen.Domain.Enums.ContentType.Software) { Status = ClientLanguage.Text("Showcase only - no download or launch"); return; }
         Status = ClientLanguage.Text("Loading") + " " + node.Name;
         try
         {
@@ -463,7 +463,7 @@ public sealed class ShellViewModel : ObservableObject
     }
 
     private static string ApplicationNavigationName(ApplicationResponse app)
-        => app.ContentType == ApplicationContentType.PictureShowcase ? $"{app.Name} ({ClientLanguage.Text("Showcase")})"
+        => app.ContentType == (int)SoldaFen.Domain.Enums.ContentType.Showcase ? $"{app.Name} ({ClientLanguage.Text("Showcase")})"
             : app.IsDownloadAvailable ? app.Name : $"{app.Name} ({ClientLanguage.Text("Unavailable for download")})";
 
     private static string CategoryNavigationName(string name)

@@ -111,7 +111,7 @@ public sealed class ShowcaseView : UserControl
     {
         ApplicationResponse? app = _previewApplication ?? _shell?.SelectedApplication;
         SoldaFenApiClient? api = _previewApi ?? _shell?.Api;
-        if (app?.ContentType != ProductContentType.Html || api is null || !IsVisible) return;
+        if (app?.ContentType != (int)SoldaFen.Domain.Enums.ContentType.Showcase || api is null || !IsVisible) return;
         // The key combines id and revision. A new revision of the same product reloads, and an
         // unchanged key is skipped unless forced.
         string selection = $"{app.Id}:{app.ShowcaseRevision}";
