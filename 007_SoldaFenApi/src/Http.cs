@@ -9,6 +9,9 @@ using SoldaFen.Domain.Enums;
 
 namespace SoldaFen.Api;
 
+/// <summary>No session, or one that is no longer valid: answered with 401.</summary>
+public sealed class UnauthenticatedException(string message) : Exception(message);
+
 /// <summary>Whether admin writes must carry an authenticator device code.</summary>
 public sealed record ConsoleVerification(bool Enabled);
 
@@ -26,7 +29,7 @@ public sealed class ErrorMiddleware(RequestDelegate next, ILogger<ErrorMiddlewar
             var (status, title) = ex switch
             {
                 ValidationException or JsonException => (400, ex.Message),
-                UnauthorizedAccessException => (401, ex.Message),
+                UnauthenticatedException => (401, ex.Message),
                 ForbiddenException => (403, ex.Message),
                 NotFoundException => (404, ex.Message),
                 ConflictException => (409, ex.Message),
@@ -60,17 +63,17 @@ public sealed class CallerMiddleware(RequestDelegate next)
         {
             TokenPrincipal principal;
             try { principal = tokens.Validate(header[7..].Trim()); }
-            catch (ForbiddenException) { throw new UnauthorizedAccessException("Your session has expired. Sign in again."); }
+            catch (ForbiddenException) { throw new UnauthenticatedException("Your session has expired. Sign in again."); }
             var resolved = principal.PermissionLevel == (int)PermissionLevel.Guest
                 ? principal.ExpiresAtUtc > clock.UtcNow ? principal : null
                 : users.Resolve(principal);
-            context.Items[typeof(TokenPrincipal)] = resolved ?? throw new UnauthorizedAccessException("Your session has expired. Sign in again.");
+            context.Items[typeof(TokenPrincipal)] = resolved ?? throw new UnauthenticatedException("Your session has expired. Sign in again.");
         }
         var path = context.Request.Path.Value ?? "";
         var owner = path.StartsWith("/api/superadmin/", StringComparison.OrdinalIgnoreCase);
         if (owner || path.StartsWith("/api/admin/", StringComparison.OrdinalIgnoreCase))
         {
-            var level = context.Caller()?.PermissionLevel ?? throw new UnauthorizedAccessException("Sign in to continue.");
+            var level = context.Caller()?.PermissionLevel ?? throw new UnauthenticatedException("Sign in to continue.");
             if (owner ? level != (int)PermissionLevel.SuperAdmin : level is not ((int)PermissionLevel.Admin or (int)PermissionLevel.SuperAdmin))
                 throw new ForbiddenException(owner ? "System owner permission required." : "Active Admin permission required.");
             if (verification.Enabled && !HttpMethods.IsGet(context.Request.Method))
@@ -89,7 +92,7 @@ public static class CallerExtensions
 {
     public static TokenPrincipal? Caller(this HttpContext context) => context.Items[typeof(TokenPrincipal)] as TokenPrincipal;
 
-    public static TokenPrincipal Session(this HttpContext context) => context.Caller() ?? throw new UnauthorizedAccessException("Sign in to continue.");
+    public static TokenPrincipal Session(this HttpContext context) => context.Caller() ?? throw new UnauthenticatedException("Sign in to continue.");
 
     /// <summary>The signed-in account's id; guests have none.</summary>
     public static Guid UserId(this HttpContext context) => context.Session() is { PermissionLevel: not (int)PermissionLevel.Guest } caller
