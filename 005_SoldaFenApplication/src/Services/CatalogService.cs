@@ -97,7 +97,7 @@ public sealed class CatalogService(ISoldaFenDataSession data, IClock clock, IRel
         if (publicOnly && ((!client && app.ContentType != ContentType.Software) || (app.ContentType == ContentType.Showcase && data.Settings.SingleOrDefault()?.ShowShowcaseItems == false) ||
             !GetVisibleCategoryIds(client).Contains(app.CategoryId)))
             throw new NotFoundException("Application not found.");
-        var release = app.CurrentVersionId is { } releaseId ? data.Releases.SingleOrDefault(x => x.Id == releaseId && x.Status == ReleaseStatus.Published && x.Channel == ReleaseChannel.SoldaFen && x.LicenseMode == LicenseMode.HubSubscription) : null;
+        var release = CurrentRelease(app);
         var available = app.ContentType == ContentType.Software && releaseStore is not null && release is not null && await releaseStore.ExistsAsync(release.PackageObjectKey, cancellationToken);
         return ToResponse(app) with { IsDownloadAvailable = available };
     }
@@ -209,7 +209,12 @@ public sealed class CatalogService(ISoldaFenDataSession data, IClock clock, IRel
         ScreenshotUrls = x.ScreenshotObjectKeys.Select((_, index) => $"api/catalog/applications/{x.Id:D}/media/screenshots/{index}?v={x.UpdatedAtUtc.UtcTicks}").ToArray(),
         MediaVersion = x.UpdatedAtUtc.UtcTicks
     };
-    private static ReleaseResponse ToResponse(SoftwareRelease x) => new(x.Id, x.ApplicationId, x.Version, (int)x.Channel, (int)x.LicenseMode, x.EntryExecutable, x.PackageObjectKey, x.Size, x.Sha256, x.MinLauncherVersion, x.ReleaseNotes, (int)x.Status, x.PublishedAtUtc);
+    /// <summary>
+    /// The application's current release when it is published on the SoldaFen channel with
+    /// HubSubscription licensing, the only kind a client may download.
+    /// </summary>
+    internal SoftwareRelease? CurrentRelease(SoftwareApplication app) => app.CurrentVersionId is { } releaseId ? data.Releases.SingleOrDefault(x => x.Id == releaseId && x.Status == ReleaseStatus.Published && x.Channel == ReleaseChannel.SoldaFen && x.LicenseMode == LicenseMode.HubSubscription) : null;
+    internal static ReleaseResponse ToResponse(SoftwareRelease x) => new(x.Id, x.ApplicationId, x.Version, (int)x.Channel, (int)x.LicenseMode, x.EntryExecutable, x.PackageObjectKey, x.Size, x.Sha256, x.MinLauncherVersion, x.ReleaseNotes, (int)x.Status, x.PublishedAtUtc);
     /// <summary>
     /// A null operatorId skips both the permission check and the audit row. Otherwise a non-active
     /// or non-admin user throws before SaveChangesAsync, so nothing is persisted.

@@ -69,8 +69,7 @@ public sealed class FeedbackService(ISoldaFenDataSession data, IClock clock, Sub
     /// </summary>
     public Task<IReadOnlyList<FeedbackResponse>> GetAdminListAsync(Guid adminId, int skip = 0, int take = 50, CancellationToken ct = default)
     {
-        var admin = RequireActiveUser(adminId);
-        if (admin.PermissionLevel is not (PermissionLevel.Admin or PermissionLevel.SuperAdmin)) throw new ForbiddenException("Active Admin permission required.");
+        RequireAdmin(adminId);
         if (skip < 0 || take is < 1 or > 100) throw new ValidationException("Page must contain 1-100 records.");
         return Task.FromResult<IReadOnlyList<FeedbackResponse>>(data.Feedback.OrderByDescending(x => x.CreatedAtUtc).Skip(skip).Take(take)
             .ToList().Select(x => ToResponse(x)).ToList());

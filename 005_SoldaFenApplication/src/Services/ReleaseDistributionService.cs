@@ -17,7 +17,7 @@ public sealed class ReleaseDistributionService(ISoldaFenDataSession data, IClock
     {
         await catalog.GetApplicationAsync(applicationId, true, ct, true);
         var app = catalog.EnsureSoftware(applicationId);
-        var release = CurrentRelease(app) ?? throw new NotFoundException("No published release is available.");
+        var release = catalog.CurrentRelease(app) ?? throw new NotFoundException("No published release is available.");
         return new ReleaseManifestResponse(release.Id, app.Id, app.AppKey, app.Name, release.Version, (int)release.Channel, (int)release.LicenseMode,
             release.EntryExecutable, release.PackageObjectKey, release.Size, release.Sha256, release.MinLauncherVersion, release.ReleaseNotes)
         { IsAvailable = await packages.ExistsAsync(release.PackageObjectKey, ct) };
@@ -27,7 +27,7 @@ public sealed class ReleaseDistributionService(ISoldaFenDataSession data, IClock
     {
         var release = data.Releases.SingleOrDefault(x => x.Id == releaseId) ?? throw new NotFoundException("Release not found.");
         var app = data.Applications.Single(x => x.Id == release.ApplicationId);
-        if (CurrentRelease(app)?.Id != release.Id) throw new NotFoundException("Release not found.");
+        if (catalog.CurrentRelease(app)?.Id != release.Id) throw new NotFoundException("Release not found.");
         await catalog.GetApplicationAsync(app.Id, true, ct, true);
         RequireUse(userId);
         if (!await packages.ExistsAsync(release.PackageObjectKey, ct)) throw new NotFoundException("Release package is missing.");
@@ -38,7 +38,7 @@ public sealed class ReleaseDistributionService(ISoldaFenDataSession data, IClock
     {
         var app = data.Applications.SingleOrDefault(x => x.AppKey == (request.AppId ?? "").Trim().ToLowerInvariant()) ?? throw new NotFoundException("Application not found.");
         await catalog.GetApplicationAsync(app.Id, true, ct, true);
-        if (CurrentRelease(catalog.EnsureSoftware(app.Id)) is null) throw new NotFoundException("No published release is available.");
+        if (catalog.CurrentRelease(catalog.EnsureSoftware(app.Id)) is null) throw new NotFoundException("No published release is available.");
         RequireUse(userId);
         return new LaunchTicketResponse(secrets.RandomToken(), clock.UtcNow.AddMinutes(5));
     }
@@ -57,12 +57,8 @@ public sealed class ReleaseDistributionService(ISoldaFenDataSession data, IClock
         await storage.StoreVerifiedAsync(release.PackageObjectKey, package, release.Size, release.Sha256, ct);
         data.Add(new AdminAuditLog(operatorId, "ReleasePackageUploaded", nameof(SoftwareRelease), release.Id.ToString(), null, release.PackageObjectKey, null, clock.UtcNow));
         await data.SaveChangesAsync(ct);
-        return (await catalog.GetReleasesAsync(release.ApplicationId, ct)).Single(x => x.Id == release.Id);
+        return CatalogService.ToResponse(release);
     }
-
-    private SoftwareRelease? CurrentRelease(SoftwareApplication app) => app.CurrentVersionId is { } id
-        ? data.Releases.SingleOrDefault(x => x.Id == id && x.Status == ReleaseStatus.Published && x.Channel == ReleaseChannel.SoldaFen && x.LicenseMode == LicenseMode.HubSubscription)
-        : null;
 
     private void RequireUse(Guid userId)
     {
