@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
 using SoldaFen.Application.Services;
@@ -121,5 +122,31 @@ public class CatalogTests(SoldaFenServer server) : IClassFixture<SoldaFenServer>
             mode = await server.Send<PlatformModeResponse>(Get, "api/platform-mode");
             await server.Send<PlatformModeResponse>(Put, "api/superadmin/platform-mode", new ChangePlatformModeRequest(true, mode.Version, true, "test"), owner);
         }
+    }
+}
+
+/// <summary>The server behind Kestrel, whose request body limits a test server does not apply.</summary>
+public sealed class KestrelServer : SoldaFenServer
+{
+    public KestrelServer() => UseKestrel(0);
+}
+
+public class LargePackageTests(KestrelServer server) : IClassFixture<KestrelServer>
+{
+    [Fact]
+    public async Task A_package_past_the_default_request_limit_uploads_and_downloads_whole()
+    {
+        var owner = await server.OwnerToken();
+        var content = new byte[31_000_000];
+        Random.Shared.NextBytes(content);
+        using var buffer = new MemoryStream();
+        using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, true))
+        using (var entry = zip.CreateEntry("demo.exe", CompressionLevel.NoCompression).Open())
+            entry.Write(content);
+        var (_, release, package) = await CatalogTests.Software(server, owner, buffer.ToArray());
+        await server.Send<ReleaseResponse>(HttpMethod.Post, $"api/admin/catalog/releases/{release.Id}/package", token: owner, content: CatalogTests.Form("package", package, "demo.zip"));
+        await server.Send<ReleaseResponse>(HttpMethod.Post, $"api/admin/catalog/releases/{release.Id}/publish", token: owner);
+        var download = await server.Call(HttpMethod.Get, $"api/releases/{release.Id}/download", token: owner);
+        Assert.Equal(release.Sha256, PackageHandoffArchive.Sha(await download.Content.ReadAsByteArrayAsync()));
     }
 }

@@ -68,6 +68,8 @@ public class PaymentTests(PaidServer server) : IClassFixture<PaidServer>
             Assert.Equal(HttpStatusCode.Conflict, (await server.Fail(Post, "api/payments/donations",
                 new DonationCreateRequest("CNY", 10, Guid.NewGuid().ToString(), true, page.TermsVersion, paid.Version, 1), user)).Status);
 
+            Assert.Equal((HttpStatusCode.Conflict, "Platform mode changed. Refresh the payment page."),
+                await server.Fail(Post, "api/payments/subscriptions", new SubscriptionOrderRequest(1, 1, Guid.NewGuid().ToString(), free.Version), user));
             var request = new SubscriptionOrderRequest(3, 1, Guid.NewGuid().ToString(), paid.Version);
             var order = await server.Send<PaymentOrderResponse>(Post, "api/payments/subscriptions", request, user);
             Assert.Equal((30m, "Pending"), (order.Amount, order.Status));
@@ -145,7 +147,11 @@ public class PaymentTests(PaidServer server) : IClassFixture<PaidServer>
         var user = (await placeholder.Register(placeholder.Unique("early"))).Auth.AccessToken;
         var page = await placeholder.Send<PaymentPageResponse>(Get, "api/payment-page");
         Assert.True(page.IsPlaceholder);
-        Assert.Equal((HttpStatusCode.Conflict, "Payment configuration is a placeholder. No payment order can be created."), await placeholder.Fail(Post, "api/payments/donations",
+        var refusal = (HttpStatusCode.Conflict, "Payment configuration is a placeholder. No payment order can be created.");
+        Assert.Equal(refusal, await placeholder.Fail(Post, "api/payments/donations",
             new DonationCreateRequest("CNY", 10, Guid.NewGuid().ToString(), true, page.TermsVersion, page.Platform.Version, 1), user));
+        var paid = await placeholder.Send<PlatformModeResponse>(Put, "api/superadmin/platform-mode",
+            new ChangePlatformModeRequest(false, page.Platform.Version, true, "test"), await placeholder.OwnerToken());
+        Assert.Equal(refusal, await placeholder.Fail(Post, "api/payments/subscriptions", new SubscriptionOrderRequest(1, 1, Guid.NewGuid().ToString(), paid.Version), user));
     }
 }

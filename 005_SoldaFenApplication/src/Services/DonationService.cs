@@ -58,13 +58,14 @@ PaymentPageService page,SubscriptionService subscriptions)
    var user=D.Users.SingleOrDefault(x=>x.Id==userId);
    if(user is null||user.Status!=UserStatus.Active)throw new ForbiddenException("Active account required.");
    var mode=new EntitlementService(D,T).GetMode();
-   if(mode.Mode!="Subscription"||mode.Version!=request.ModeVersion)
-    throw new ConflictException("Subscription purchases are unavailable in Free mode.");
+   if(mode.Version!=request.ModeVersion)throw new ConflictException("Platform mode changed. Refresh the payment page.");
+   if(mode.Mode!="Subscription")throw new ConflictException("Subscription purchases are unavailable in Free mode.");
    var page=Page.Get();
-   if(request.Months is<1 or>120||page.MonthlyPrice is not>0||string.IsNullOrWhiteSpace(request.IdempotencyKey)
+   if(request.Months is<1 or>120||string.IsNullOrWhiteSpace(request.IdempotencyKey)
     ||request.IdempotencyKey.Length>128||request.Provider is<1 or>3)
     throw new ValidationException("Valid months, provider and idempotency key are required.");
    Page.RequireChannel(request.Provider,page.SubscriptionCurrency);
+   if(page.MonthlyPrice is not>0)throw new ValidationException("No monthly price is configured.");
    var amount=page.MonthlyPrice.Value*request.Months;
    var existing=D.PaymentOrders.SingleOrDefault(x=>x.IdempotencyKey==request.IdempotencyKey);
    if(existing is not null)

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Mvc;
 using SoldaFen.Application.Services;
 using SoldaFen.Contracts;
 using SoldaFen.Domain.Enums;
@@ -73,12 +74,13 @@ public static class CatalogRoutes
         app.MapGet("api/admin/catalog/applications/{id:guid}/releases", (Guid id, CatalogService catalog, CancellationToken ct) => catalog.GetReleasesAsync(id, ct));
         app.MapPost("api/admin/catalog/applications/{id:guid}/releases", (Guid id, ReleaseRequest request, HttpContext context, CatalogService catalog, CancellationToken ct) => catalog.CreateReleaseAsync(id, request, ct, context.UserId()));
         app.MapPut("api/admin/catalog/releases/{id:guid}", (Guid id, ReleaseRequest request, HttpContext context, CatalogService catalog, CancellationToken ct) => catalog.UpdateReleaseAsync(id, request, ct, context.UserId()));
+        // A release package may reach the 2 GiB that the release rules accept, past the server's default body limits.
         app.MapPost("api/admin/catalog/releases/{id:guid}/package", async (Guid id, HttpContext context, ReleaseDistributionService releases, CancellationToken ct) =>
         {
             var package = await context.Request.FormFileAsync("package");
             await using var stream = package.OpenReadStream();
             return await releases.StorePackageAsync(context.UserId(), id, stream, ct);
-        });
+        }).WithMetadata(new RequestSizeLimitAttribute(2147483648L + 65536), new RequestFormLimitsAttribute { MultipartBodyLengthLimit = 2147483648L });
         app.MapPost("api/admin/catalog/releases/{id:guid}/publish", (Guid id, HttpContext context, ReleasePublishingService publishing, CancellationToken ct) => publishing.PublishAsync(context.UserId(), id, ct));
         app.MapPost("api/admin/catalog/releases/{id:guid}/disable", (Guid id, HttpContext context, CatalogService catalog, CancellationToken ct) => catalog.ChangeReleaseStatusAsync(context.UserId(), id, ReleaseStatus.Disabled, ct));
         app.MapPost("api/admin/catalog/releases/{id:guid}/rollback", (Guid id, HttpContext context, CatalogService catalog, CancellationToken ct) => catalog.ChangeReleaseStatusAsync(context.UserId(), id, ReleaseStatus.RolledBack, ct));
