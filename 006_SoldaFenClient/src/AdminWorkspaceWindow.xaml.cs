@@ -217,10 +217,10 @@ public partial class AdminWorkspaceWindow : Window
 
     private void OnAutoGeneratingColumn(object? sender, DataGridAutoGeneratingColumnEventArgs e)
     {
-        // UsersGrid hides Id and AuditGrid hides OperatorId. Every other generated column gets a
+        // UsersGrid hides Id and AuditGrid hides OperatorUserId. Every other generated column gets a
         // header translated from its property name.
         if ((sender == UsersGrid && e.PropertyName == "Id") ||
-            (sender == AuditGrid && e.PropertyName == "OperatorId"))
+            (sender == AuditGrid && e.PropertyName == "OperatorUserId"))
             e.Cancel = true;
         else e.Column.Header = ClientLanguage.Text(e.PropertyName);
     }
