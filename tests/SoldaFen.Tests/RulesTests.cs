@@ -3,6 +3,7 @@ using System.IO.Compression;
 using System.Text;
 using SoldaFen.Application.Common;
 using SoldaFen.Application.Services;
+using SoldaFen.Common;
 using SoldaFen.Contracts;
 using SoldaFen.Domain.Entities;
 using SoldaFen.Domain.Enums;
@@ -32,6 +33,15 @@ public class RulesTests
         BinaryPrimitives.WriteUInt32BigEndian(bytes.AsSpan(16), (uint)width);
         BinaryPrimitives.WriteUInt32BigEndian(bytes.AsSpan(20), (uint)height);
         return bytes;
+    }
+
+    [Fact]
+    public void UiLanguage_translates_client_and_mail_texts_and_keeps_unknown_ones_in_English()
+    {
+        Assert.Equal(("登录", "サインイン"), (UiLanguage.Text("Sign in", "zh-CN"), UiLanguage.Text("Sign in", "ja")));
+        const string mail = "Your SoldaFen verification code is:";
+        Assert.Equal(("你的 SoldaFen 验证码是：", "SoldaFen の確認コード："), (UiLanguage.Text(mail, "zh"), UiLanguage.Text(mail, "ja-JP")));
+        Assert.Equal("Not a known text", UiLanguage.Text("Not a known text", "zh-CN"));
     }
 
     [Fact]
