@@ -13,6 +13,9 @@ namespace SoldaFen.Application.Services;
 /// </summary>
 public sealed class CatalogService(ISoldaFenDataSession data, IClock clock, IReleasePackageStore? releaseStore = null, IStorageProvider? showcaseStore = null)
 {
+    /// <summary>The largest release package the release rules accept: 2 GiB.</summary>
+    public const long MaxPackageSize = 2147483648L;
+
     public Task<IReadOnlyList<CategoryResponse>> GetTreeAsync(bool publicOnly, CancellationToken cancellationToken = default, bool client = false)
     {
         var categoryIds = publicOnly ? GetVisibleCategoryIds(client) : null;
@@ -319,7 +322,7 @@ public sealed class CatalogService(ISoldaFenDataSession data, IClock clock, IRel
         if ((request.Channel == (int)ReleaseChannel.SoldaFen) != (request.LicenseMode == (int)LicenseMode.HubSubscription))
             throw new ValidationException("HubSubscription licensing is reserved for the SoldaFen channel.");
         if (string.IsNullOrWhiteSpace(request.Version) || string.IsNullOrWhiteSpace(request.EntryExecutable) || string.IsNullOrWhiteSpace(request.PackageObjectKey) ||
-            request.Size <= 0 || request.Size > 2147483648L || !Regex.IsMatch(request.Version, "^[a-zA-Z0-9][a-zA-Z0-9._-]{0,63}$", RegexOptions.CultureInvariant) ||
+            request.Size <= 0 || request.Size > MaxPackageSize || !Regex.IsMatch(request.Version, "^[a-zA-Z0-9][a-zA-Z0-9._-]{0,63}$", RegexOptions.CultureInvariant) ||
             !ReleasePackagePreflight.IsSafeFilePath(request.Version) || !ReleasePackagePreflight.IsSafeFilePath(request.EntryExecutable) || !request.EntryExecutable.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ||
             !ReleasePackagePreflight.IsSafeFilePath(request.PackageObjectKey) ||
             request.Sha256?.Length != 64 || !request.Sha256.All(Uri.IsHexDigit) || !Version.TryParse(request.MinLauncherVersion, out _))

@@ -80,7 +80,7 @@ public static class CatalogRoutes
             var package = await context.Request.FormFileAsync("package");
             await using var stream = package.OpenReadStream();
             return await releases.StorePackageAsync(context.UserId(), id, stream, ct);
-        }).WithMetadata(new RequestSizeLimitAttribute(2147483648L + 65536), new RequestFormLimitsAttribute { MultipartBodyLengthLimit = 2147483648L });
+        }).WithMetadata(new RequestSizeLimitAttribute(CatalogService.MaxPackageSize + 65536), new RequestFormLimitsAttribute { MultipartBodyLengthLimit = CatalogService.MaxPackageSize });
         app.MapPost("api/admin/catalog/releases/{id:guid}/publish", (Guid id, HttpContext context, ReleasePublishingService publishing, CancellationToken ct) => publishing.PublishAsync(context.UserId(), id, ct));
         app.MapPost("api/admin/catalog/releases/{id:guid}/disable", (Guid id, HttpContext context, CatalogService catalog, CancellationToken ct) => catalog.ChangeReleaseStatusAsync(context.UserId(), id, ReleaseStatus.Disabled, ct));
         app.MapPost("api/admin/catalog/releases/{id:guid}/rollback", (Guid id, HttpContext context, CatalogService catalog, CancellationToken ct) => catalog.ChangeReleaseStatusAsync(context.UserId(), id, ReleaseStatus.RolledBack, ct));
