@@ -36,11 +36,12 @@ public class RulesTests
     }
 
     [Fact]
-    public void UiLanguage_translates_client_and_mail_texts_and_keeps_unknown_ones_in_English()
+    public void UiLanguage_translates_client_mail_and_server_texts_and_keeps_unknown_ones_in_English()
     {
         Assert.Equal(("登录", "サインイン"), (UiLanguage.Text("Sign in", "zh-CN"), UiLanguage.Text("Sign in", "ja")));
         const string mail = "Your SoldaFen verification code is:";
         Assert.Equal(("你的 SoldaFen 验证码是：", "SoldaFen の確認コード："), (UiLanguage.Text(mail, "zh"), UiLanguage.Text(mail, "ja-JP")));
+        Assert.Equal(("凭据无效。", "認証情報が無効です。"), (UiLanguage.Text("Invalid credentials.", "zh-CN"), UiLanguage.Text("Invalid credentials.", "ja-JP")));
         Assert.Equal("Not a known text", UiLanguage.Text("Not a known text", "zh-CN"));
     }
 
