@@ -24,6 +24,12 @@ public class AccountTests(SoldaFenServer server) : IClassFixture<SoldaFenServer>
         server.Clock.Offset += TimeSpan.FromHours(2);
         Assert.Equal(HttpStatusCode.Unauthorized, (await server.Fail(Get, "api/auth/current", token: guest.AccessToken)).Status);
         Assert.Equal(HttpStatusCode.Unauthorized, (await server.Fail(Get, "api/auth/current")).Status);
+
+        // Ten wrong owner passwords lock the owner path as they lock a name, until the window ends.
+        for (var i = 0; i < 10; i++) await server.Fail(Post, "api/auth/login", new LoginRequest("", "wrong-owner-secret"));
+        Assert.Equal(HttpStatusCode.Forbidden, (await server.Fail(Post, "api/auth/login", new LoginRequest("", SoldaFenServer.OwnerSecret))).Status);
+        server.Clock.Offset += TimeSpan.FromMinutes(16);
+        Assert.Equal(99, (await server.Send<AuthResponse>(Post, "api/auth/login", new LoginRequest("", SoldaFenServer.OwnerSecret))).PermissionLevel);
     }
 
     [Fact]

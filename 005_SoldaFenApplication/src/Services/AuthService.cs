@@ -123,8 +123,13 @@ public sealed class AuthService(
             var owner = data.Users.SingleOrDefault(x =>
                 x.PermissionLevel == PermissionLevel.SuperAdmin);
             // The credential is verified before any owner row is created, so a wrong password
-            // never creates the owner account.
-            if (!ownerCredential.Verify(request.Password))
+            // never creates the owner account. The guard records owner attempts too.
+            var verified = ownerCredential.Verify(request.Password);
+            if (loginGuard is not null)
+            {
+                verified = await loginGuard.RecordAsync(string.Empty, verified, cancellationToken);
+            }
+            if (!verified)
             {
                 throw new ForbiddenException("Invalid credentials.");
             }

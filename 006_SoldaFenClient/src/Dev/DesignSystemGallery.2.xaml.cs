@@ -1,4 +1,4 @@
 using System.Windows.Controls;
 
 namespace SoldaFen.Client.Dev;
-public partial class DesignSystemGallery : UserControl { public DesignSystemGallery() { InitializeComponent(); } }
+public partial class DesignSystemGallery : UserControl { }

@@ -27,13 +27,13 @@ public static class ClientEndpointConfiguration
                 }
 
                 using var document = JsonDocument.Parse(File.ReadAllText(settings));
-                // A missing property throws; a JSON null falls through to the default.
+                // A missing property throws; a JSON null or blank falls through to the default.
                 value = document.RootElement.GetProperty("ApiBaseUrl").GetString();
                 break;
             }
         }
 
-        value ??= "http://127.0.0.1:5293/";
+        if (string.IsNullOrWhiteSpace(value)) value = "http://127.0.0.1:5293/";
         // HTTPS passes for any host; HTTP passes only for loopback. The trailing slash makes
         // relative paths combined with this base append rather than replace its last segment.
         if (!Uri.TryCreate(value, UriKind.Absolute, out var uri)

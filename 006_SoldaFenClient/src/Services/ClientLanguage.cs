@@ -21,16 +21,19 @@ internal static class ClientLanguage
     /// </summary>
     public static string Current { get; private set; } = Read();
 
+    /// <summary>The language last saved through Set; a preview changes Current only.</summary>
+    private static string saved = Current;
+
     public static void Set(string language)
     {
         var normal = UiLanguage.Normalize(language);
-        // Choosing the current language again returns early, so the UI is not reapplied and the
-        // file is not rewritten.
-        if (normal == Current)
+        // Choosing the current, saved language again returns early, so the UI is not reapplied and
+        // the file is not rewritten. A previewed language is still saved when it is confirmed.
+        if (normal == Current && normal == saved)
         {
             return;
         }
-        Current = normal;
+        Current = saved = normal;
         WpfUiText.Apply(Current);
         // The new language is applied before saving, so if the write fails it still holds for this
         // session.

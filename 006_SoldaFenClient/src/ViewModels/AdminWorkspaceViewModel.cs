@@ -106,7 +106,7 @@ public sealed class AdminWorkspaceViewModel : ObservableObject
         if (title.Length > 160) throw new InvalidDataException("Title exceeds the host's 160-character limit. Shorten the local title and create a new candidate.");
         // Every check above runs before this prompt. Once it is accepted, the form is overwritten,
         // but nothing is sent to the host.
-        if (!_dialogs.Confirm(ClientLanguage.Text("Fill candidate drafts? Existing form edits will be replaced. Nothing is saved or published."))) return;
+        if (!Confirm(ClientLanguage.Text("Fill candidate drafts? Existing form edits will be replaced. Nothing is saved or published."))) return;
         // Clears the release selection and the prepared ZIP, so a later upload cannot reuse a
         // package prepared for another release.
         SelectedApplication = match; SelectedRelease = null; _preparedPackagePath = null;
@@ -160,7 +160,7 @@ public sealed class AdminWorkspaceViewModel : ObservableObject
         var bundle = candidate.Handoff ?? throw new InvalidDataException("No optional media archive.");
         // The manifests are compared through their JSON serialization, so two separately read
         // copies with the same content count as equal.
-        if (candidate.Release.AppKey != app.AppKey || bundle.Manifest.ApplicationId is Guid manifestId && manifestId != app.Id || candidate.Release != active.Release || System.Text.Json.JsonSerializer.Serialize(bundle.Manifest) != System.Text.Json.JsonSerializer.Serialize(active.Handoff?.Manifest))
+        if (!string.Equals(candidate.Release.AppKey, app.AppKey, StringComparison.OrdinalIgnoreCase) || bundle.Manifest.ApplicationId is Guid manifestId && manifestId != app.Id || candidate.Release != active.Release || System.Text.Json.JsonSerializer.Serialize(bundle.Manifest) != System.Text.Json.JsonSerializer.Serialize(active.Handoff?.Manifest))
             throw new InvalidDataException("Candidate/product changed. Apply the candidate again before uploading images.");
         // Current screenshot count is fetched from the host, not the local list, so the limit
         // check uses saved state.
@@ -173,7 +173,7 @@ public sealed class AdminWorkspaceViewModel : ObservableObject
         if (fresh.ScreenshotUrls.Count + media.Count(x => x.Role == "Screenshot") > 10)
             throw new InvalidOperationException("At most 10 screenshots are allowed. Remove old screenshots before appending these.");
         if (media.Length == 0) { HandoffSummary = ClientLanguage.Text("No new candidate images to upload."); return; }
-        if (!_dialogs.Confirm(ClientLanguage.Text("Upload candidate images now? Icon/cover will be replaced; screenshots will be appended. Each successful upload takes effect immediately."))) return;
+        if (!Confirm(ClientLanguage.Text("Upload candidate images now? Icon/cover will be replaced; screenshots will be appended. Each successful upload takes effect immediately."))) return;
         foreach (var image in media)
         {
             // Each upload awaits, and the selection can change in between. Stopping here keeps the
@@ -290,7 +290,7 @@ public sealed class AdminWorkspaceViewModel : ObservableObject
             catch { Form.ShowShowcaseItems = Settings?.ShowShowcaseItems ?? true; throw; }
         },"Display setting saved"));
         DeleteProjectCommand = new(async()=>await ExecuteAsync(async()=>{
-            var app=SelectedApplication??throw new ArgumentException("Select an application first."); if(!_dialogs.Confirm(ClientLanguage.Format("Delete project {0}?",app.Name)))return;
+            var app=SelectedApplication??throw new ArgumentException("Select an application first."); if(!Confirm(ClientLanguage.Format("Delete project {0}?",app.Name)))return;
             await _api.DeleteApplicationAsync(app.Id); SelectedApplication=null; await LoadCatalogAsync();
         },"Project removed"));
         RefreshCommand = new(LoadAsync); LoadUserLedgerCommand = new(LoadUserLedgerAsync); GrantCommand = new(GrantAsync); ConfirmBankCommand = new(ConfirmBankAsync); ToggleUserCommand = new(ToggleUserAsync); AppointAdminCommand=new(()=>ChangePermissionAsync(3)); RevokeAdminCommand=new(()=>ChangePermissionAsync(2));
@@ -382,7 +382,7 @@ public sealed class AdminWorkspaceViewModel : ObservableObject
     }
     private async Task SaveGuestAccessAsync()=>await ExecuteAsync(async()=>{
         if(!IsSuperAdmin)throw new UnauthorizedAccessException(ClientLanguage.Text("System owner required."));
-        if(!_dialogs.Confirm(ClientLanguage.Text(Form.GuestAccessEnabled?"Open temporary software access to all guests?":"Close guest software access immediately?")))return;
+        if(!Confirm(ClientLanguage.Text(Form.GuestAccessEnabled?"Open temporary software access to all guests?":"Close guest software access immediately?")))return;
         var mode=Form.GuestAccessModeIndex+1;
         // Mode 1 sends only a duration, mode 2 a start and an expiry, mode 3 only an expiry. When
         // disabled, all three are null. A badly formed duration throws a FormatException, which
@@ -543,13 +543,14 @@ public sealed class AdminWorkspaceViewModel : ObservableObject
         // while an unchanged retry reuses the old one.
         var fingerprint=$"{userId:N}:{months}:{Form.Reason}";
         var key=PendingKey(ref _grantFingerprint,ref _grantKey,fingerprint);
-        if(!_dialogs.Confirm(ClientLanguage.Format("Grant {0} subscription month(s) to {1}?",months,userId)))return;
+        if(!Confirm(ClientLanguage.Format("Grant {0} subscription month(s) to {1}?",months,userId)))return;
         var result=await _api.GrantSubscriptionAsync(new(userId,months,key,Form.Reason));
         // Cleared only after success, so a failed or timed-out grant retried unchanged sends the
         // same key, and the result reports WasIdempotent. A cancelled prompt also keeps the key.
         _grantFingerprint="";
-        Status=ClientLanguage.Text(result.WasIdempotent?"Grant already applied":"Subscription granted");
+        // Set after the ledger reload, whose own status would otherwise replace it.
         await LoadUsersAsync();await LoadUserLedgerAsync();Dashboard=await _api.GetAdminDashboardAsync();
+        Status=ClientLanguage.Text(result.WasIdempotent?"Grant already applied":"Subscription granted");
     }, "Subscription granted");
     private async Task ConfirmBankAsync() => await ExecuteAsync(async () => {
         if (!IsPaymentSystemEnabled) throw new InvalidOperationException("Payment system is disabled.");
@@ -558,7 +559,7 @@ public sealed class AdminWorkspaceViewModel : ObservableObject
         var userId=ParseUserId(); var months=int.Parse(Form.Months); var amount=decimal.Parse(Form.Amount,CultureInfo.InvariantCulture);
         var fingerprint=$"{userId:N}:{months}:{amount}:{Form.Currency}:{Form.Reference}:{Form.Reason}";
         var key=PendingKey(ref _bankFingerprint,ref _bankKey,fingerprint);
-        if(!_dialogs.Confirm(ClientLanguage.Format("Confirm bank transfer {0} {1} for {2}?",amount,Form.Currency,userId)))return;
+        if(!Confirm(ClientLanguage.Format("Confirm bank transfer {0} {1} for {2}?",amount,Form.Currency,userId)))return;
         var result=await _api.ConfirmBankTransferAsync(new(userId,months,amount,Form.Currency,key,Form.Reference,Form.Reason));
         // Cleared after success so the next identical transfer gets a new key and is not treated
         // as a repeat.
@@ -571,13 +572,15 @@ public sealed class AdminWorkspaceViewModel : ObservableObject
     /// Returns the stored key while the fingerprint is unchanged. For example, a fingerprint made
     /// from the user ID, 3 months and a reason keeps its key until one of those changes.
     /// </summary>
+    /// <summary>Asks the question; a declined one leaves the status "Cancelled" instead of the success text.</summary>
+    private bool Confirm(string question) { if (_dialogs.Confirm(question)) return true; Status = ClientLanguage.Text("Cancelled"); return false; }
     private static string PendingKey(ref string fingerprint, ref string key, string next) { if(fingerprint!=next){fingerprint=next;key=Guid.NewGuid().ToString("N");} return key; }
     /// <summary>
     /// Status 1 means enabled and leads to disabling. Any other status leads to enabling. A user
     /// without an ID cannot be changed here.
     /// </summary>
-    private async Task ToggleUserAsync() => await ExecuteAsync(async () => { var user=SelectedUser??throw new ArgumentException("Select a user.");var id=user.Id??throw new InvalidOperationException("The system owner cannot be modified here.");var enable=user.Status!=1;if(!_dialogs.Confirm(ClientLanguage.Text(enable?"Enable":"Disable")+" "+user.Username+"?"))return;await _api.SetUserStatusAsync(id,new(enable,Form.Reason));await LoadUsersAsync();await LoadAuditAsync(); }, "User status updated");
-    private async Task ChangePermissionAsync(int permission) => await ExecuteAsync(async () => { if(!IsSuperAdmin)throw new UnauthorizedAccessException(ClientLanguage.Text("System owner required."));var user=SelectedUser??throw new ArgumentException("Select a user.");var id=user.Id??throw new InvalidOperationException("The system owner cannot be modified here.");if(!_dialogs.Confirm(ClientLanguage.Format("Set {0} permission to {1}?",user.Username,permission)))return;await _api.ChangePermissionAsync(id,new(permission));await LoadUsersAsync();await LoadAuditAsync(); }, "Permission updated");
+    private async Task ToggleUserAsync() => await ExecuteAsync(async () => { var user=SelectedUser??throw new ArgumentException("Select a user.");var id=user.Id??throw new InvalidOperationException("The system owner cannot be modified here.");var enable=user.Status!=1;if(!Confirm(ClientLanguage.Text(enable?"Enable":"Disable")+" "+user.Username+"?"))return;await _api.SetUserStatusAsync(id,new(enable,Form.Reason));await LoadUsersAsync();await LoadAuditAsync(); }, "User status updated");
+    private async Task ChangePermissionAsync(int permission) => await ExecuteAsync(async () => { if(!IsSuperAdmin)throw new UnauthorizedAccessException(ClientLanguage.Text("System owner required."));var user=SelectedUser??throw new ArgumentException("Select a user.");var id=user.Id??throw new InvalidOperationException("The system owner cannot be modified here.");if(!Confirm(ClientLanguage.Format("Set {0} permission to {1}?",user.Username,permission)))return;await _api.ChangePermissionAsync(id,new(permission));await LoadUsersAsync();await LoadAuditAsync(); }, "Permission updated");
 
     /// <summary>
     /// An empty parent ID makes a root category. A non-empty value that is not a GUID throws.
@@ -599,7 +602,7 @@ public sealed class AdminWorkspaceViewModel : ObservableObject
     /// <summary>
     /// The index is zero-based. The prompt shows it one-based.
     /// </summary>
-    private async Task DeleteScreenshotAsync()=>await ExecuteAsync(async()=>{var app=SelectedApplication??throw new ArgumentException("Select an application first.");var index=int.Parse(Form.ScreenshotIndex);if(!_dialogs.Confirm(ClientLanguage.Format("Delete screenshot {0} for {1}?",index+1,app.Name)))return;await _api.DeleteCatalogScreenshotAsync(app.Id,index);await LoadCatalogAsync();await LoadAuditAsync();},"Screenshot deleted");
+    private async Task DeleteScreenshotAsync()=>await ExecuteAsync(async()=>{var app=SelectedApplication??throw new ArgumentException("Select an application first.");var index=int.Parse(Form.ScreenshotIndex);if(!Confirm(ClientLanguage.Format("Delete screenshot {0} for {1}?",index+1,app.Name)))return;await _api.DeleteCatalogScreenshotAsync(app.Id,index);await LoadCatalogAsync();await LoadAuditAsync();},"Screenshot deleted");
 
     private async Task LoadReleasesAsync() => await ExecuteAsync(async () => { var app=RequireSoftware();await RefreshReleasesAsync(app.Id); }, "Releases loaded");
     private async Task SaveReleaseAsync() => await ExecuteAsync(async () => {
@@ -642,19 +645,19 @@ public sealed class AdminWorkspaceViewModel : ObservableObject
     /// <summary>
     /// The action string is both the API action and the text shown in the prompt.
     /// </summary>
-    private async Task ChangeReleaseStatusAsync(string action) => await ExecuteAsync(async () => { RequireSoftware();var release=SelectedRelease??throw new ArgumentException("Select a release.");if(!_dialogs.Confirm(ClientLanguage.Format("{0} release {1}?",ClientLanguage.Text(action),release.Version)))return;await _api.ChangeReleaseStatusAsync(release.Id,action);await RefreshReleasesAsync(release.ApplicationId);await LoadAuditAsync();Dashboard=await _api.GetAdminDashboardAsync(); }, action switch { "publish"=>"Release published","disable"=>"Release disabled",_=>"Release rolled back" });
-    private async Task ReviewFeedbackAsync() => await ExecuteAsync(async () => { var feedback=SelectedFeedback??throw new ArgumentException("Select feedback.");int? reward=string.IsNullOrWhiteSpace(Form.RewardMonths)?null:int.Parse(Form.RewardMonths);if(reward.HasValue&&!_dialogs.Confirm(ClientLanguage.Format("Reward {0} month(s) for this feedback?",reward)))return;await _api.ReviewFeedbackAsync(feedback.Id,new(Form.FeedbackStatus,Form.AdminComment,reward));await LoadFeedbackAsync();await LoadAuditAsync();Dashboard=await _api.GetAdminDashboardAsync(); }, "Feedback reviewed");
+    private async Task ChangeReleaseStatusAsync(string action) => await ExecuteAsync(async () => { RequireSoftware();var release=SelectedRelease??throw new ArgumentException("Select a release.");if(!Confirm(ClientLanguage.Format("{0} release {1}?",ClientLanguage.Text(action),release.Version)))return;await _api.ChangeReleaseStatusAsync(release.Id,action);await RefreshReleasesAsync(release.ApplicationId);await LoadAuditAsync();Dashboard=await _api.GetAdminDashboardAsync(); }, action switch { "publish"=>"Release published","disable"=>"Release disabled",_=>"Release rolled back" });
+    private async Task ReviewFeedbackAsync() => await ExecuteAsync(async () => { var feedback=SelectedFeedback??throw new ArgumentException("Select feedback.");int? reward=string.IsNullOrWhiteSpace(Form.RewardMonths)?null:int.Parse(Form.RewardMonths);if(reward.HasValue&&!Confirm(ClientLanguage.Format("Reward {0} month(s) for this feedback?",reward)))return;await _api.ReviewFeedbackAsync(feedback.Id,new(Form.FeedbackStatus,Form.AdminComment,reward));await LoadFeedbackAsync();await LoadAuditAsync();Dashboard=await _api.GetAdminDashboardAsync(); }, "Feedback reviewed");
     private async Task ToggleReviewAsync() => await ExecuteAsync(async () => { var review=SelectedReview??throw new ArgumentException("Select a review.");await _api.SetReviewVisibilityAsync(review.Id,new(!review.IsHidden,Form.Reason));await LoadReviewsAsync();await LoadAuditAsync(); }, "Review visibility updated");
     /// <summary>
     /// Registration is sent as enabled for every mode except index 0. The last loaded registration
     /// revision is sent along with the request.
     /// </summary>
-    private async Task SaveSettingsAsync() => await ExecuteAsync(async () => { if(!IsSuperAdmin)throw new UnauthorizedAccessException(ClientLanguage.Text("System owner required."));if(!_dialogs.Confirm(ClientLanguage.Text("Save global system settings?")))return;Settings=await _api.UpdateAdminSettingsAsync(new(int.Parse(Form.GuestSessionMinutes),int.Parse(Form.DefaultSubscriptionMonths),int.Parse(Form.MinFeedbackRewardMonths),string.IsNullOrWhiteSpace(Form.MaxActiveDevices)?null:int.Parse(Form.MaxActiveDevices),Form.MinimumLauncherVersion,Form.RegistrationModeIndex!=0,Form.MaintenanceMode){ShowPublicReviews=Form.ShowPublicReviews,RegistrationMode=(PublicRegistrationMode)Form.RegistrationModeIndex,ExpectedRegistrationRevision=Settings?.RegistrationRevision});Form.ShowPublicReviews=Settings.ShowPublicReviews;await LoadAuditAsync(); }, "Settings saved");
+    private async Task SaveSettingsAsync() => await ExecuteAsync(async () => { if(!IsSuperAdmin)throw new UnauthorizedAccessException(ClientLanguage.Text("System owner required."));if(!Confirm(ClientLanguage.Text("Save global system settings?")))return;Settings=await _api.UpdateAdminSettingsAsync(new(int.Parse(Form.GuestSessionMinutes),int.Parse(Form.DefaultSubscriptionMonths),int.Parse(Form.MinFeedbackRewardMonths),string.IsNullOrWhiteSpace(Form.MaxActiveDevices)?null:int.Parse(Form.MaxActiveDevices),Form.MinimumLauncherVersion,Form.RegistrationModeIndex!=0,Form.MaintenanceMode){ShowPublicReviews=Form.ShowPublicReviews,RegistrationMode=(PublicRegistrationMode)Form.RegistrationModeIndex,ExpectedRegistrationRevision=Settings?.RegistrationRevision});Form.ShowPublicReviews=Settings.ShowPublicReviews;await LoadAuditAsync(); }, "Settings saved");
     private async Task SavePlatformModeAsync()=>await ExecuteAsync(async()=>{
         if(!IsSuperAdmin||PlatformMode is null)throw new UnauthorizedAccessException(ClientLanguage.Text("System owner required."));
         if(string.IsNullOrWhiteSpace(Form.ModeReason))throw new InvalidOperationException(ClientLanguage.Text("A reason is required."));
         // Cancelling puts the checkbox back to the mode currently in force.
-        if(!_dialogs.Confirm(ClientLanguage.Text(Form.FreeMode?"Enable Free access and voluntary contributions? Subscription consumption will pause.":"Restore monthly subscriptions? Frozen subscription time will resume.")))
+        if(!Confirm(ClientLanguage.Text(Form.FreeMode?"Enable Free access and voluntary contributions? Subscription consumption will pause.":"Restore monthly subscriptions? Frozen subscription time will resume.")))
         {
             Form.FreeMode=PlatformMode.Mode=="Free";
             return;
@@ -678,13 +681,14 @@ public sealed class AdminWorkspaceViewModel : ObservableObject
     /// <summary>
     /// A reason is always required. A reference is also required when confirming or refunding.
     /// </summary>
-    private async Task VerifyPaymentAsync() => await ExecuteAsync(async () => { if(SelectedPayment is null)return;if(string.IsNullOrWhiteSpace(Form.Reason)||(Form.PaymentStatus is "Confirmed" or "Refunded"&&string.IsNullOrWhiteSpace(Form.Reference)))throw new InvalidOperationException(ClientLanguage.Text("A reason and verified payment/refund evidence are required."));if(!_dialogs.Confirm(ClientLanguage.Text("Confirm the selected order using the verified receipt or refund evidence?")))return;await _api.VerifyPaymentAsync(SelectedPayment.Id,new(Form.PaymentStatus,Form.Reference,Form.Reason));await LoadPaymentsAsync();await LoadUsersAsync();await LoadAuditAsync(); }, "Payment status updated");
+    private async Task VerifyPaymentAsync() => await ExecuteAsync(async () => { if(SelectedPayment is null)return;if(string.IsNullOrWhiteSpace(Form.Reason)||(Form.PaymentStatus is "Confirmed" or "Refunded"&&string.IsNullOrWhiteSpace(Form.Reference)))throw new InvalidOperationException(ClientLanguage.Text("A reason and verified payment/refund evidence are required."));if(!Confirm(ClientLanguage.Text("Confirm the selected order using the verified receipt or refund evidence?")))return;await _api.VerifyPaymentAsync(SelectedPayment.Id,new(Form.PaymentStatus,Form.Reference,Form.Reason));await LoadPaymentsAsync();await LoadUsersAsync();await LoadAuditAsync(); }, "Payment status updated");
 
     private async Task ExecuteAsync(Func<Task> action, string success)
     {
         // Every failure is shown only as its message in a dialog, and the status line reads
-        // "Operation failed".
-        try { Status = ClientLanguage.Text("Working…"); await action(); Status = ClientLanguage.Text(success); }
+        // "Operation failed". A status that the action set itself, such as "Cancelled", stays.
+        var working = ClientLanguage.Text("Working…");
+        try { Status = working; await action(); if (Status == working) Status = ClientLanguage.Text(success); }
         catch (Exception ex) { Status = ClientLanguage.Text("Operation failed"); _dialogs.Error(ex.Message); }
     }
 

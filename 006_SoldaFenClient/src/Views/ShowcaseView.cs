@@ -103,7 +103,12 @@ public sealed class ShowcaseView : UserControl
         web.PermissionRequested += (_, e) => e.State = CoreWebView2PermissionState.Deny;
         web.NavigationCompleted += (_, e) =>
         {
-            if (!e.IsSuccess && IsVisible) _message.Text = ClientLanguage.Text("Web page could not be loaded. Retry or contact the administrator.");
+            // A navigation cancelled by a newer one is no failure; a real failure offers Retry.
+            if (!e.IsSuccess && e.WebErrorStatus != CoreWebView2WebErrorStatus.OperationCanceled && IsVisible)
+            {
+                _message.Text = ClientLanguage.Text("Web page could not be loaded. Retry or contact the administrator.");
+                _retry.Visibility = Visibility.Visible;
+            }
         };
     }
 
