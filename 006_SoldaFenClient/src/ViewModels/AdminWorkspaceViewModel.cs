@@ -568,12 +568,12 @@ public sealed class AdminWorkspaceViewModel : ObservableObject
         await LoadPaymentsAsync();
         await LoadUsersAsync(); Dashboard=await _api.GetAdminDashboardAsync();
     }, "Bank transfer confirmed");
+    /// <summary>Asks the question; a declined one leaves the status "Cancelled" instead of the success text.</summary>
+    private bool Confirm(string question) { if (_dialogs.Confirm(question)) return true; Status = ClientLanguage.Text("Cancelled"); return false; }
     /// <summary>
     /// Returns the stored key while the fingerprint is unchanged. For example, a fingerprint made
     /// from the user ID, 3 months and a reason keeps its key until one of those changes.
     /// </summary>
-    /// <summary>Asks the question; a declined one leaves the status "Cancelled" instead of the success text.</summary>
-    private bool Confirm(string question) { if (_dialogs.Confirm(question)) return true; Status = ClientLanguage.Text("Cancelled"); return false; }
     private static string PendingKey(ref string fingerprint, ref string key, string next) { if(fingerprint!=next){fingerprint=next;key=Guid.NewGuid().ToString("N");} return key; }
     /// <summary>
     /// Status 1 means enabled and leads to disabling. Any other status leads to enabling. A user
