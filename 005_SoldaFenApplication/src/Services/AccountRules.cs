@@ -1,5 +1,6 @@
 using System.Net.Mail;
 using SoldaFen.Application.Common;
+using SoldaFen.Common;
 
 namespace SoldaFen.Application.Services;
 
@@ -13,7 +14,7 @@ public static class AccountRules
     private static readonly HashSet<string> Weak=new(StringComparer.OrdinalIgnoreCase){"password","password1","password123","password1234","12345678","123456789","1234567890","12345678910","qwertyui","qwerty123","qwertyuiop","abcdefgh","abcdefghijk","admin123","admin1234","letmein123","iloveyou","welcome1","welcome123","00000000","11111111"};
     public static void Username(string value)
     {if(value is null||value.Length is<8 or>64||value.Any(c=>!(char.IsAsciiLetterOrDigit(c)||c is '_'or'-'or'.')))throw new ValidationException(UsernameRule);
-        if(value.Equals("soldafen-system-owner",StringComparison.OrdinalIgnoreCase)||value.Equals("系统主人",StringComparison.OrdinalIgnoreCase))throw new ConflictException("Username is reserved.");}
+        if(value.Equals("soldafen-system-owner",StringComparison.OrdinalIgnoreCase)||value.Equals(SoldaFenControl.SystemOwnerDisplayName,StringComparison.OrdinalIgnoreCase))throw new ConflictException("Username is reserved.");}
     public static void Password(string value,string confirmation)
     {if(value is null||value.Length is<8 or>128||value.Any(c=>c<33||c>126)||Weak.Contains(value)||value.Distinct().Count()<3)throw new ValidationException(PasswordRule);
         if(value!=confirmation)throw new ValidationException("Passwords do not match.");}

@@ -30,7 +30,7 @@ public sealed partial class AccountSecurityService(ISoldaFenDataSession data, IP
         if (settings?.RegistrationEnabled == false) throw new ForbiddenException("Registration is disabled.");
         var actual = settings?.RegistrationWithoutEmail == true ? PublicRegistrationMode.Password : PublicRegistrationMode.Email;
         // Password-only sign-up also requires Free access mode. With no settings row, registration
-        // stays open in Account mode with revision 0.
+        // stays open in Email mode with revision 0.
         if (actual != requiredMode || (actual == PublicRegistrationMode.Password && settings?.AccessMode != PlatformAccessMode.Free))
             throw new ForbiddenException("The registration method has changed. Reopen the registration screen.");
         return settings?.RegistrationRevision ?? 0;

@@ -1,8 +1,7 @@
-using System.Net.Mail;
-using System.Security.Cryptography;
 using System.Text.Json;
 using SoldaFen.Application.Abstractions;
 using SoldaFen.Application.Common;
+using SoldaFen.Common;
 using SoldaFen.Contracts;
 using SoldaFen.Domain.Entities;
 using SoldaFen.Domain.Enums;
@@ -16,7 +15,7 @@ public sealed class AdminWorkspaceService
  public Task<AdminDashboardResponse> GetDashboardAsync(Guid adminId,CancellationToken ct=default)
  { var admin = RequireAdmin(adminId);
   var pendingOrders = data.PaymentOrders.Where(x=>x.Status==PaymentOrderStatus.Pending);
-  // Non-SuperAdmin admins count only Alipay and WeChat orders. GetPaymentsAsync applies the same
+  // Non-SuperAdmin admins count only Alipay and PayPal orders. GetPaymentsAsync applies the same
   // filter, so the count matches what they can list.
   if(admin.PermissionLevel!=PermissionLevel.SuperAdmin) pendingOrders = pendingOrders.Where(x=>x.Provider==PaymentProviderType.Alipay||x.Provider==PaymentProviderType.PayPal);
   int pending = pendingOrders.Count();
@@ -39,14 +38,14 @@ public sealed class AdminWorkspaceService
      string normalized=normalizedSearch.ToUpperInvariant();
      // SuperAdmin rows are matched against their display label, never their real username, so
      // search cannot reveal the stored name.
-     bool ownerMatches="系统主人".Contains(normalizedSearch,StringComparison.OrdinalIgnoreCase);
+     bool ownerMatches=SoldaFenControl.SystemOwnerDisplayName.Contains(normalizedSearch,StringComparison.OrdinalIgnoreCase);
      // Other rows compare the upper-cased term with NormalizedUsername.
      users=users.Where(user=>user.PermissionLevel==PermissionLevel.SuperAdmin?ownerMatches:user.NormalizedUsername.Contains(normalized));
    }
     // The Id tie-break keeps pages stable when usernames are equal. SuperAdmin rows return a null
     // Id and the display label.
     return Task.FromResult<IReadOnlyList<AdminUserResponse>>(users.OrderBy(x=>x.Username).ThenBy(x=>x.Id).Skip(skip).Take(take).ToList()
-        .Select(x=>new AdminUserResponse(x.PermissionLevel==PermissionLevel.SuperAdmin?null:x.Id,x.PermissionLevel==PermissionLevel.SuperAdmin?"系统主人":x.Username,(int)x.PermissionLevel,(int)x.Status,entitlements.Balance(x.Id).ProjectedExpiresAtUtc,x.CreatedAtUtc)).ToList()); }
+        .Select(x=>new AdminUserResponse(x.PermissionLevel==PermissionLevel.SuperAdmin?null:x.Id,x.PermissionLevel==PermissionLevel.SuperAdmin?SoldaFenControl.SystemOwnerDisplayName:x.Username,(int)x.PermissionLevel,(int)x.Status,entitlements.Balance(x.Id).ProjectedExpiresAtUtc,x.CreatedAtUtc)).ToList()); }
  public Task<IReadOnlyList<AdminPaymentResponse>> GetPaymentsAsync(Guid adminId,int skip=0,int take=50,CancellationToken ct=default)
  { var admin=RequireAdmin(adminId); ValidatePage(skip,take); var query=data.PaymentOrders; if(admin.PermissionLevel!=PermissionLevel.SuperAdmin) query=query.Where(x=>x.Provider==PaymentProviderType.Alipay||x.Provider==PaymentProviderType.PayPal); return Task.FromResult<IReadOnlyList<AdminPaymentResponse>>(query.OrderByDescending(x=>x.CreatedAtUtc).Skip(skip).Take(take).Select(x=>new AdminPaymentResponse(x.Id,x.UserId,x.Provider.ToString(),x.Months,x.Amount,x.Currency,x.Status.ToString(),x.ProviderReference,x.CreatedAtUtc,x.BusinessType.ToString())).ToList()); }
  public Task<IReadOnlyList<AdminAuditResponse>> GetAuditAsync(Guid adminId,int skip=0,int take=50,CancellationToken ct=default)
@@ -118,7 +117,7 @@ public sealed class AdminWorkspaceService
  private static void ValidatePage(int skip,int take){if(skip<0||take<1||take>100)throw new ValidationException("Page must contain 1-100 records.");}
  /// <summary>
  /// Example: RegistrationEnabled true with RegistrationWithoutEmail false maps to
- /// DefaultSubscription. When enabled is false the result is always Disabled, whatever the email
+ /// Email. When enabled is false the result is always Closed, whatever the email
  /// flag says.
  /// </summary>
  internal static SystemSettingsResponse ToResponse(SystemSettings x)=>new(x.GuestSessionMinutes,x.DefaultSubscriptionMonths,x.MinFeedbackRewardMonths,x.MaxActiveDevices,x.MinimumLauncherVersion,x.RegistrationEnabled,x.MaintenanceMode){ShowShowcaseItems=x.ShowShowcaseItems,ShowPublicReviews=x.ShowPublicReviews,RegistrationMode=x.RegistrationEnabled?x.RegistrationWithoutEmail?PublicRegistrationMode.Password:PublicRegistrationMode.Email:PublicRegistrationMode.Closed,RegistrationRevision=x.RegistrationRevision};

@@ -1,5 +1,6 @@
 using SoldaFen.Application.Abstractions;
 using SoldaFen.Application.Common;
+using SoldaFen.Common;
 using SoldaFen.Contracts;
 using SoldaFen.Domain.Entities;
 using SoldaFen.Domain.Enums;
@@ -44,7 +45,7 @@ public sealed class AuthService(
         // The last reserved name is upper-cased at run time, so it is compared through the same
         // transform as the input.
         if (normalized is "SOLDAFEN-SYSTEM-OWNER" or "SYSTEM OWNER" or "システムオーナー"
-            || normalized == "系统主人".ToUpperInvariant())
+            || normalized == SoldaFenControl.SystemOwnerDisplayName.ToUpperInvariant())
         {
             throw new ConflictException("Username is reserved.");
         }
@@ -178,7 +179,7 @@ public sealed class AuthService(
     /// </summary>
     private AuthResponse ToResponse(User user, AccessToken token) => new(
         user.PermissionLevel == PermissionLevel.SuperAdmin ? null : user.Id,
-        user.PermissionLevel == PermissionLevel.SuperAdmin ? "系统主人" : user.Username,
+        user.PermissionLevel == PermissionLevel.SuperAdmin ? SoldaFenControl.SystemOwnerDisplayName : user.Username,
         (int)user.PermissionLevel,
         new EntitlementService(data, clock).Balance(user.Id).ProjectedExpiresAtUtc,
         token.Value, token.ExpiresAtUtc, user.MustChangePassword);

@@ -1,4 +1,5 @@
 using SoldaFen.Application.Abstractions;
+using SoldaFen.Common;
 using SoldaFen.Domain.Entities;
 using SoldaFen.Domain.Enums;
 
@@ -28,7 +29,7 @@ public sealed class AuthenticatedUserService
         // Rights come from the stored account, not the token.
         return token with
         {
-            Username = user.PermissionLevel == PermissionLevel.SuperAdmin ? "系统主人" : user.Username,
+            Username = user.PermissionLevel == PermissionLevel.SuperAdmin ? SoldaFenControl.SystemOwnerDisplayName : user.Username,
             PermissionLevel = (int)user.PermissionLevel
         };
     }

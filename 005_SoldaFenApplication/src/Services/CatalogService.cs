@@ -90,8 +90,7 @@ public sealed class CatalogService(ISoldaFenDataSession data, IClock clock, IRel
             }
             finally { probes.Release(); }
         }
-        var result = await Task.WhenAll(apps.Select(ProbeAsync));
-        return result;
+        return await Task.WhenAll(apps.Select(ProbeAsync));
     }
     public async Task<ApplicationResponse> GetApplicationAsync(Guid id, bool publicOnly, CancellationToken cancellationToken = default, bool client = false)
     {
@@ -283,9 +282,9 @@ public sealed class CatalogService(ISoldaFenDataSession data, IClock clock, IRel
         using var buffer = new MemoryStream(); var chunk = new byte[81920]; int read;
         while ((read = await source.ReadAsync(chunk, ct)) > 0)
         {
-            // The size is checked before writing, so the buffer never exceeds 20971520 bytes (20 ×
-            // 1024 × 1024).
-            if (buffer.Length + read > 20971520L) throw new ValidationException("Web page package exceeds 20 MB.");
+            // The size is checked before writing, so the buffer never exceeds
+            // ShowcasePackage.MaxUploadBytes.
+            if (buffer.Length + read > ShowcasePackage.MaxUploadBytes) throw new ValidationException("Web page package exceeds 20 MB.");
             await buffer.WriteAsync(chunk.AsMemory(0, read), ct);
         }
         // The parsed result is discarded. Only whether reading the package throws matters.

@@ -57,10 +57,7 @@ public sealed class FeedbackService(ISoldaFenDataSession data, IClock clock, Sub
         // Materialised before Select because ToResponse runs its own attachment query for each
         // feedback.
         return Task.FromResult<IReadOnlyList<FeedbackResponse>>(data.Feedback.Where(x => x.UserId == userId)
-            .OrderByDescending(x => x.CreatedAtUtc).ToList().Select(x =>
-            {
-                return ToResponse(x);
-            }).ToList());
+            .OrderByDescending(x => x.CreatedAtUtc).ToList().Select(x => ToResponse(x)).ToList());
     }
 
     /// <summary>

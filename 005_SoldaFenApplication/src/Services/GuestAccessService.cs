@@ -29,7 +29,7 @@ public sealed class GuestAccessService(ISoldaFenDataSession data, IClock clock, 
         // setting of 2 becomes 5, and 3000 becomes 1440.
         var minutes = Math.Clamp(settings?.GuestSessionMinutes ?? 60, 5, 1440);
         var expiresAt = now.AddMinutes(minutes);
-        return new GuestSessionResponse(guestId, 1, expiresAt, null, false);
+        return new GuestSessionResponse(guestId, (int)PermissionLevel.Guest, expiresAt, null, false);
     }
 
     public GuestAccessResponse GetStatus(Guid operatorId)
@@ -93,8 +93,8 @@ public sealed class GuestAccessService(ISoldaFenDataSession data, IClock clock, 
 
     private void RequireAdmin(Guid operatorId)
     {
-        var uploader = _data.Users.SingleOrDefault(x => x.Id == operatorId);
-        if (uploader is null || uploader.Status != UserStatus.Active || uploader.PermissionLevel is not PermissionLevel.Admin and not PermissionLevel.SuperAdmin)
+        var admin = _data.Users.SingleOrDefault(x => x.Id == operatorId);
+        if (admin is null || admin.Status != UserStatus.Active || admin.PermissionLevel is not PermissionLevel.Admin and not PermissionLevel.SuperAdmin)
         {
             throw new ForbiddenException("Admin permission required.");
         }

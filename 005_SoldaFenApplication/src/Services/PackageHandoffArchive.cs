@@ -3,7 +3,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using SoldaFen.Application.Services;
 using SoldaFen.Contracts;
 
 namespace SoldaFen.Application.Services;
@@ -155,7 +154,7 @@ public static class PackageHandoffArchive
         var directory = new DirectoryInfo(Path.GetDirectoryName(descriptorFull)!);
         // The folder layout must be <appKey>/<channel>/<version>/release.json. Channel 1 goes with
         // license mode 1 and only with it.
-        if (!Key(descriptor.AppKey) || !ReleasePackagePreflight.IsSafeFilePath(descriptor.Version) || descriptor.Version.Contains('/') || !Hash(descriptor.Sha256) || descriptor.Size is < 1 or > 2_147_483_648 || descriptor.Channel is < 1 or > 4 || descriptor.LicenseMode is < 1 or > 5 || (descriptor.Channel == 1) != (descriptor.LicenseMode == 1) || !Version.TryParse(descriptor.MinLauncherVersion, out _) || descriptor.ReleaseNotes is null || descriptor.PackageObjectKey != $"releases/{descriptor.AppKey}/{descriptor.Channel}/{descriptor.Version}/{descriptor.Sha256}.zip" || directory.Name != descriptor.Version || directory.Parent?.Name != descriptor.Channel.ToString(System.Globalization.CultureInfo.InvariantCulture) || directory.Parent?.Parent?.Name != descriptor.AppKey) throw new InvalidDataException("Descriptor identity, directory, license or object key differs.");
+        if (!Key(descriptor.AppKey) || !ReleasePackagePreflight.IsSafeFilePath(descriptor.Version) || descriptor.Version.Contains('/') || !Hash(descriptor.Sha256) || descriptor.Size is < 1 or > CatalogService.MaxPackageSize || descriptor.Channel is < 1 or > 4 || descriptor.LicenseMode is < 1 or > 5 || (descriptor.Channel == 1) != (descriptor.LicenseMode == 1) || !Version.TryParse(descriptor.MinLauncherVersion, out _) || descriptor.ReleaseNotes is null || descriptor.PackageObjectKey != $"releases/{descriptor.AppKey}/{descriptor.Channel}/{descriptor.Version}/{descriptor.Sha256}.zip" || directory.Name != descriptor.Version || directory.Parent?.Name != descriptor.Channel.ToString(System.Globalization.CultureInfo.InvariantCulture) || directory.Parent?.Parent?.Name != descriptor.AppKey) throw new InvalidDataException("Descriptor identity, directory, license or object key differs.");
         string packagePath = Path.Combine(directory.FullName, descriptor.Sha256 + ".zip"); CheckPath(packagePath);
         using var package = new FileStream(packagePath, FileMode.Open, FileAccess.Read, FileShare.Read);
         // A length mismatch fails before the file is hashed.

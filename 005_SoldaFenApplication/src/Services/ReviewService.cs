@@ -20,14 +20,14 @@ public sealed class ReviewService(ISoldaFenDataSession data, IClock clock, Catal
         // The scale must be 5 or 10, the rating between 1 and the scale, and the trimmed content
         // 1-4000 characters.
         if (request.RatingScale is not (5 or 10) || request.Rating < 1 || request.Rating > request.RatingScale || string.IsNullOrWhiteSpace(request.Content) || request.Content.Trim().Length > 4000) throw new ValidationException("Select a score on the rating scale and enter 1-4000 characters.");
-        int? legacyRating = request.RatingScale == 10 ? request.Rating : null;
+        int? ratingOutOfTen = request.RatingScale == 10 ? request.Rating : null;
         // A ten-point score is kept as given and halved, rounding up, for the five-point rating: 7
         // becomes 4, 10 becomes 5, 1 becomes 1.
-        var rating = legacyRating.HasValue ? (request.Rating + 1) / 2 : request.Rating; var content = request.Content.Trim();
+        var rating = ratingOutOfTen.HasValue ? (request.Rating + 1) / 2 : request.Rating; var content = request.Content.Trim();
         var review = data.Reviews.SingleOrDefault(x => x.UserId == userId && x.ApplicationId == applicationId);
         // New reviews also go through Update, since only Update records the ten-point score.
         if (review is null) { review = new Review(userId, applicationId, rating, content, clock.UtcNow); data.Add(review); }
-        review.Update(rating, legacyRating, content, clock.UtcNow);
+        review.Update(rating, ratingOutOfTen, content, clock.UtcNow);
         await data.SaveChangesAsync(ct); return ToResponse(review);
     }
     public async Task<IReadOnlyList<ReviewResponse>> GetForApplicationAsync(Guid applicationId, CancellationToken ct = default) => (await GetPublicReviewsAsync(applicationId, ct)).Reviews;
@@ -37,7 +37,7 @@ public sealed class ReviewService(ISoldaFenDataSession data, IClock clock, Catal
         await catalog.GetApplicationAsync(applicationId, true, ct, false);
         // If there is no settings row, reviews are shown. Only an explicit false hides them.
         if (data.Settings.SingleOrDefault()?.ShowPublicReviews == false) return new(false, Array.Empty<ReviewResponse>());
-        // SingleOrDefault throws if more than one Superuser exists. That user's reviews are
+        // SingleOrDefault throws if more than one SuperAdmin exists. That user's reviews are
         // returned with an empty UserId.
         var ownerId = data.Users.Where(x => x.PermissionLevel == PermissionLevel.SuperAdmin).Select(x => (Guid?)x.Id).SingleOrDefault();
         // Hidden reviews are excluded. Newest updates come first, and Id breaks ties so the order
