@@ -16,9 +16,9 @@ public sealed partial class AtomicReleasePackageInstaller : IReleasePackageInsta
     {
         ValidateSegment(manifest.AppId, nameof(manifest.AppId));
         ValidateSegment(manifest.Version, nameof(manifest.Version));
-        // Size must be 1 byte to 2 GiB (2_147_483_648 = 2^31). Sha256 must be 64 hex characters,
-        // the length of a hex SHA-256 digest.
-        if (manifest.Size is < 1L or > 2_147_483_648L || manifest.Sha256?.Length != 64 || !manifest.Sha256.All(Uri.IsHexDigit))
+        // Size must be 1 byte to CatalogService.MaxPackageSize (2 GiB). Sha256 must be 64 hex
+        // characters, the length of a hex SHA-256 digest.
+        if (manifest.Size is < 1L or > CatalogService.MaxPackageSize || manifest.Sha256?.Length != 64 || !manifest.Sha256.All(Uri.IsHexDigit))
         {
             throw new ValidationException("Package metadata exceeds supported resource limits.");
         }
