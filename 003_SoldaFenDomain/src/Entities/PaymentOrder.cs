@@ -1,4 +1,3 @@
-using SoldaFen.Domain.Entities;
 using SoldaFen.Domain.Enums;
 
 namespace SoldaFen.Domain.Entities;

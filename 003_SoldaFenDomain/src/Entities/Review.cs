@@ -1,5 +1,3 @@
-using SoldaFen.Domain.Entities;
-
 namespace SoldaFen.Domain.Entities;
 
 public sealed class Review : EntityBase
