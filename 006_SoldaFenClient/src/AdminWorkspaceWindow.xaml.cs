@@ -36,10 +36,10 @@ public partial class AdminWorkspaceWindow : Window
         _viewModel = new(api, dialogs, PickPackage, permissionLevel, PickImage, PickReleaseManifest);
         DataContext = _viewModel;
         AdminLanguage.SelectedValue = ClientLanguage.Current;
-        // Only levels 3 and 99 get the Starlight tab. Level 99 is passed to the view as true.
-        if (permissionLevel is 3 or 99)
+        // Only Admin and SuperAdmin get the Starlight tab. SuperAdmin is passed to the view as true.
+        if (permissionLevel is (int)SoldaFen.Domain.Enums.PermissionLevel.Admin or (int)SoldaFen.Domain.Enums.PermissionLevel.SuperAdmin)
         {
-            var starlight = new Views.StarlightAdminView(api, permissionLevel == 99);
+            var starlight = new Views.StarlightAdminView(api, permissionLevel == (int)SoldaFen.Domain.Enums.PermissionLevel.SuperAdmin);
             var starlightTab = new TabItem { Content = starlight };
             starlightTab.SetResourceReference(HeaderedContentControl.HeaderProperty, "UiText.Starlight.AdminTitle");
             WorkspaceTabs.Items.Add(starlightTab);

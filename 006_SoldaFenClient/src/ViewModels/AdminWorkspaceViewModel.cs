@@ -82,10 +82,10 @@ public sealed class AdminWorkspaceViewModel : ObservableObject
         if (existing.Length > 1) throw new InvalidDataException("Ambiguous AppKey match.");
         var match = existing.SingleOrDefault();
         var manifest = candidate.Handoff?.Manifest;
-        // An AppKey match must be a software product (content type 0), and when the manifest
+        // An AppKey match must be a software product, and when the manifest
         // carries a formal ID, that ID must equal the match's ID. Otherwise the candidate would
         // overwrite a different product's drafts.
-        if (match is not null && (match.ContentType != 0 || manifest?.ApplicationId is Guid id && id != match.Id)) throw new InvalidDataException("Formal product identity/type differs.");
+        if (match is not null && (match.ContentType != (int)SoldaFen.Domain.Enums.ContentType.Software || manifest?.ApplicationId is Guid id && id != match.Id)) throw new InvalidDataException("Formal product identity/type differs.");
         // A manifest with a formal ID but no AppKey match means the local catalogue is stale or
         // the product is missing. Creating a new product here would give it a different ID from
         // the archive.
@@ -226,8 +226,8 @@ public sealed class AdminWorkspaceViewModel : ObservableObject
         // The fingerprint covers the ID, key, texts, media version and media records. A change to
         // any of them gives a different hash in the manifest.
         var bytesLanguage = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new { app.Id, app.AppKey, app.Name, app.ShortDescription, app.Description, app.MediaVersion, media });
-        // Content type 1 is labelled "Showcase". Every other value is labelled "Software".
-        var manifest = new PackageHandoff(1, "SoldaFen", app.AppKey, app.Id, app.ContentType == 1 ? "Showcase" : "Software", PackageHandoffArchive.Sha(bytesLanguage), DateTimeOffset.UtcNow, text, media);
+        // Showcase is labelled "Showcase". Every other value is labelled "Software".
+        var manifest = new PackageHandoff(1, "SoldaFen", app.AppKey, app.Id, app.ContentType == (int)SoldaFen.Domain.Enums.ContentType.Showcase ? "Showcase" : "Software", PackageHandoffArchive.Sha(bytesLanguage), DateTimeOffset.UtcNow, text, media);
         PackageHandoffArchive.Write(path, new HandoffBundle(manifest, files));
         HandoffSummary = ClientLanguage.Text("Saved host product exported. Unsaved form edits, permissions and local paths are excluded.");
     }, "Current product exported");
@@ -235,17 +235,17 @@ public sealed class AdminWorkspaceViewModel : ObservableObject
     public Task UploadShowcaseAsync(string path) => ExecuteAsync(async () =>
     {
         var app = SelectedApplication ?? throw new ArgumentException("Save a draft project first.");
-        // Web pages are only accepted for content type 1. Software products take release packages
+        // Web pages are only accepted for showcase projects. Software products take release packages
         // instead.
-        if (app.ContentType != 1) throw new ArgumentException("Only showcase projects accept web pages.");
+        if (app.ContentType != (int)SoldaFen.Domain.Enums.ContentType.Showcase) throw new ArgumentException("Only showcase projects accept web pages.");
         await _api.UploadShowcaseAsync(app.Id, path);
         await LoadCatalogAsync();
         await LoadAuditAsync();
     }, "Web page validated and uploaded. Preview it before publishing.");
     public SoldaFen.Contracts.AdminPaymentResponse? SelectedPayment { get => _selectedPayment; set => Set(ref _selectedPayment, value); }
     public bool CanChooseProjectType => SelectedApplication is null;
-    public bool IsSoftwareProject => SelectedApplication?.ContentType == 0;
-    public bool IsShowcaseProject => Form.AppContentType == 1;
+    public bool IsSoftwareProject => SelectedApplication?.ContentType == (int)SoldaFen.Domain.Enums.ContentType.Software;
+    public bool IsShowcaseProject => Form.AppContentType == (int)SoldaFen.Domain.Enums.ContentType.Showcase;
     public SoldaFen.Contracts.PlatformModeResponse? PlatformMode { get => _platformMode; private set => Set(ref _platformMode, value); }
     public AsyncRelayCommand SaveShowcaseVisibilityCommand { get; }
     public AsyncRelayCommand DeleteProjectCommand { get; }
@@ -529,9 +529,9 @@ public sealed class AdminWorkspaceViewModel : ObservableObject
     public AsyncRelayCommand NextAuditCommand { get; }
     public AsyncRelayCommand PreviousAuditCommand { get; }
     /// <summary>
-    /// Level 99 is the only level treated as system owner here.
+    /// SuperAdmin is the only level treated as system owner here.
     /// </summary>
-    public bool IsSuperAdmin => _permissionLevel == 99;
+    public bool IsSuperAdmin => _permissionLevel == (int)SoldaFen.Domain.Enums.PermissionLevel.SuperAdmin;
     public string Status { get => _status; private set => Set(ref _status, value); }
 
     private async Task LoadUserLedgerAsync() => await ExecuteAsync(async () => Replace(Ledger, await _api.GetSubscriptionHistoryAsync(ParseUserId())), "Ledger loaded");
@@ -579,7 +579,7 @@ public sealed class AdminWorkspaceViewModel : ObservableObject
     /// Status 1 means enabled and leads to disabling. Any other status leads to enabling. A user
     /// without an ID cannot be changed here.
     /// </summary>
-    private async Task ToggleUserAsync() => await ExecuteAsync(async () => { var user=SelectedUser??throw new ArgumentException("Select a user.");var id=user.Id??throw new InvalidOperationException("The system owner cannot be modified here.");var enable=user.Status!=1;if(!Confirm(ClientLanguage.Text(enable?"Enable":"Disable")+" "+user.Username+"?"))return;await _api.SetUserStatusAsync(id,new(enable,Form.Reason));await LoadUsersAsync();await LoadAuditAsync(); }, "User status updated");
+    private async Task ToggleUserAsync() => await ExecuteAsync(async () => { var user=SelectedUser??throw new ArgumentException("Select a user.");var id=user.Id??throw new InvalidOperationException("The system owner cannot be modified here.");var enable=user.Status!=(int)SoldaFen.Domain.Enums.UserStatus.Active;if(!Confirm(ClientLanguage.Text(enable?"Enable":"Disable")+" "+user.Username+"?"))return;await _api.SetUserStatusAsync(id,new(enable,Form.Reason));await LoadUsersAsync();await LoadAuditAsync(); }, "User status updated");
     private async Task ChangePermissionAsync(int permission) => await ExecuteAsync(async () => { if(!IsSuperAdmin)throw new UnauthorizedAccessException(ClientLanguage.Text("System owner required."));var user=SelectedUser??throw new ArgumentException("Select a user.");var id=user.Id??throw new InvalidOperationException("The system owner cannot be modified here.");if(!Confirm(ClientLanguage.Format("Set {0} permission to {1}?",user.Username,permission)))return;await _api.ChangePermissionAsync(id,new(permission));await LoadUsersAsync();await LoadAuditAsync(); }, "Permission updated");
 
     /// <summary>

@@ -1,5 +1,5 @@
 namespace SoldaFen.Client.ViewModels;
 
-/// <summary>C-AD-8 / V2-AD-6 — one "content wall" slot; Url null renders the branded placeholder tile.</summary>
+/// <summary>One "content wall" slot; Url null renders the branded placeholder tile.</summary>
 /// <param name="Url">Thumbnail URL, or null for the placeholder tile.</param>
 public sealed record GallerySlot(string? Url);

@@ -5,7 +5,7 @@ namespace SoldaFen.Client.ViewModels;
 public sealed record OverviewSoftwareCard(SoldaFen.Contracts.ApplicationResponse Application)
 {
     /// <summary>
-    /// Display name; a Showcase entry carries a localized "· Showcase" suffix (C-SM-41).
+    /// Display name; a Showcase entry carries a localized "· Showcase" suffix.
     /// </summary>
     public string Name => Application.ContentType == (int)SoldaFen.Domain.Enums.ContentType.Showcase
         ? $"{Application.Name} · {Services.ClientLanguage.Text("Showcase")}"

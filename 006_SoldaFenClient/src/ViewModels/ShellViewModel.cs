@@ -275,9 +275,9 @@ public sealed class ShellViewModel : ObservableObject
             if (response.MustChangePassword) { Status = ClientLanguage.Text("Change your initial password before continuing."); return; }
             IsGuest = false;
             PermissionLevel = response.PermissionLevel;
-            // Permission levels 3 and 99 both count as admin. Only 99 marks the system owner.
-            IsAdmin = response.PermissionLevel is 3 or 99;
-            _isOwner = response.PermissionLevel == 99;
+            // Admin and SuperAdmin both count as admin. Only SuperAdmin marks the system owner.
+            IsAdmin = response.PermissionLevel is (int)SoldaFen.Domain.Enums.PermissionLevel.Admin or (int)SoldaFen.Domain.Enums.PermissionLevel.SuperAdmin;
+            _isOwner = response.PermissionLevel == (int)SoldaFen.Domain.Enums.PermissionLevel.SuperAdmin;
             AccountText = _isOwner ? ClientLanguage.Text("System owner") : response.Username;
             // Access starts out withdrawn. It is granted only by RefreshCurrentUserAsync, which
             // LoadCatalogAsync calls, using the server's entitlement.
@@ -328,9 +328,9 @@ public sealed class ShellViewModel : ObservableObject
         // The server now treats this token as a guest while the client thinks it is signed in, so
         // the whole session is ended rather than half-updated.
         if (current.IsGuest) { await LogoutAsync(); return; }
-        IsAdmin = current.PermissionLevel is 3 or 99;
+        IsAdmin = current.PermissionLevel is (int)SoldaFen.Domain.Enums.PermissionLevel.Admin or (int)SoldaFen.Domain.Enums.PermissionLevel.SuperAdmin;
         PermissionLevel = current.PermissionLevel;
-        _isOwner = current.PermissionLevel == 99;
+        _isOwner = current.PermissionLevel == (int)SoldaFen.Domain.Enums.PermissionLevel.SuperAdmin;
         AccountText = _isOwner ? ClientLanguage.Text("System owner") : current.Username ?? ClientLanguage.Text("Unknown user");
         _entitlement = current.Entitlement;
         CanUseSubscriptionSoftware = current.Entitlement?.CanUseHubSoftware == true;

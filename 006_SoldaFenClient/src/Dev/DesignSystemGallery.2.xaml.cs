@@ -1,4 +1,0 @@
-using System.Windows.Controls;
-
-namespace SoldaFen.Client.Dev;
-public partial class DesignSystemGallery : UserControl { }
