@@ -225,9 +225,9 @@ public sealed class AdminWorkspaceViewModel : ObservableObject
         if (System.Text.Json.JsonSerializer.Serialize(app) != System.Text.Json.JsonSerializer.Serialize(after)) throw new InvalidOperationException("Product changed during export. Export again after edits finish.");
         // The fingerprint covers the ID, key, texts, media version and media records. A change to
         // any of them gives a different hash in the manifest.
-        var bytesLanguage = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new { app.Id, app.AppKey, app.Name, app.ShortDescription, app.Description, app.MediaVersion, media });
+        var fingerprint = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new { app.Id, app.AppKey, app.Name, app.ShortDescription, app.Description, app.MediaVersion, media });
         // Showcase is labelled "Showcase". Every other value is labelled "Software".
-        var manifest = new PackageHandoff(1, "SoldaFen", app.AppKey, app.Id, app.ContentType == (int)SoldaFen.Domain.Enums.ContentType.Showcase ? "Showcase" : "Software", PackageHandoffArchive.Sha(bytesLanguage), DateTimeOffset.UtcNow, text, media);
+        var manifest = new PackageHandoff(1, "SoldaFen", app.AppKey, app.Id, app.ContentType == (int)SoldaFen.Domain.Enums.ContentType.Showcase ? "Showcase" : "Software", PackageHandoffArchive.Sha(fingerprint), DateTimeOffset.UtcNow, text, media);
         PackageHandoffArchive.Write(path, new HandoffBundle(manifest, files));
         HandoffSummary = ClientLanguage.Text("Saved host product exported. Unsaved form edits, permissions and local paths are excluded.");
     }, "Current product exported");

@@ -44,7 +44,7 @@ public sealed class ShellViewModel : ObservableObject
     private string _accountText = "Not signed in";
     private string _subscriptionText = "Browse only";
     private string _status = "Ready";
-    private int _permissionLevel = 1;
+    private int _permissionLevel = (int)SoldaFen.Domain.Enums.PermissionLevel.Guest;
     private bool _isGuest = true;
     private bool _isOverviewSelected = true;
     private string _overviewDescription = string.Empty;
@@ -147,9 +147,9 @@ public sealed class ShellViewModel : ObservableObject
         get
         {
             var shots = SelectedApplication?.ScreenshotUrls ?? [];
-            // Up to 10 screenshots, padded with empty slots to at least 3. For example, 1 URL
+            // Up to MaxScreenshots (10) screenshots, padded with empty slots to at least 3. For example, 1 URL
             // gives 1 image and 2 blanks, and 12 URLs give 10 images.
-            return [.. shots.Take(10).Select(url => new GallerySlot(url)), .. Enumerable.Repeat(new GallerySlot(null), Math.Max(0, 3 - shots.Count))];
+            return [.. shots.Take(SoldaFen.Domain.Entities.SoftwareApplication.MaxScreenshots).Select(url => new GallerySlot(url)), .. Enumerable.Repeat(new GallerySlot(null), Math.Max(0, 3 - shots.Count))];
         }
     }
 
@@ -294,7 +294,7 @@ public sealed class ShellViewModel : ObservableObject
         try
         {
             var response = await _api.StartGuestAsync();
-            IsGuest = true; PermissionLevel = 1; IsAdmin = false; _isOwner = false;
+            IsGuest = true; PermissionLevel = (int)SoldaFen.Domain.Enums.PermissionLevel.Guest; IsAdmin = false; _isOwner = false;
             AccountText = ClientLanguage.Text("Guest");
             CanUseSubscriptionSoftware = false;
             _guestExpiry = response.ExpiresAtUtc;
@@ -667,7 +667,7 @@ public sealed class ShellViewModel : ObservableObject
         Installed = null;
         IsOverviewSelected = true;
         IsAdmin = false;
-        PermissionLevel = 1;
+        PermissionLevel = (int)SoldaFen.Domain.Enums.PermissionLevel.Guest;
         IsGuest = true;
         _isOwner = false;
         CanUseSubscriptionSoftware = false;
