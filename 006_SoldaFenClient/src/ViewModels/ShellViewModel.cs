@@ -147,8 +147,8 @@ public sealed class ShellViewModel : ObservableObject
         get
         {
             var shots = SelectedApplication?.ScreenshotUrls ?? [];
-            // Up to MaxScreenshots (10) screenshots, padded with empty slots to at least 3. For example, 1 URL
-            // gives 1 image and 2 blanks, and 12 URLs give 10 images.
+            // Up to MaxScreenshots (10) screenshots, padded with empty slots to at least 3. For
+            // example, 1 URL gives 1 image and 2 blanks, and 12 URLs give 10 images.
             return [.. shots.Take(SoldaFen.Domain.Entities.SoftwareApplication.MaxScreenshots).Select(url => new GallerySlot(url)), .. Enumerable.Repeat(new GallerySlot(null), Math.Max(0, 3 - shots.Count))];
         }
     }
